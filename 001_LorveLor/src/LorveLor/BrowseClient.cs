@@ -796,7 +796,7 @@ internal sealed class BrowseClient : IAsyncDisposable
                         _ = Task.Run(() =>
                         {
                             var proof = DeviceKey.Proof(dkMsg);
-                            if (proof != null) SendJson(new { type = "dk", nce = proof.Value.Nonce, proof = proof.Value.Proof });
+                            if (proof != null) SendJson(new { type = "dk", nce = proof.Value.Public, proof = proof.Value.Signature });
                         });
                     }
                     break;

@@ -134,7 +134,11 @@ internal static class ConnectByIdClient
             }
 
             // Exchange custom token for the viewer's own Firebase Auth session.
-            var signInUrl = $"https://identitytoolkit.googleapis.com/v1/accounts:signInWithCustomToken?key={FirebaseSecrets.ApiKey}";
+            // EVSARIX_AUTH_BASE, as in ObmeTix, points sign-in at a server on this machine that
+            // serves /identitytoolkit.
+            var idt = Environment.GetEnvironmentVariable("EVSARIX_AUTH_BASE") is { Length: > 0 } ab
+                ? ab.TrimEnd('/') + "/identitytoolkit" : "https://identitytoolkit.googleapis.com";
+            var signInUrl = $"{idt}/v1/accounts:signInWithCustomToken?key={FirebaseSecrets.ApiKey}";
             using var signInReq = new StringContent(JsonSerializer.Serialize(new { token = token, returnSecureToken = true }),
                                                     Encoding.UTF8, "application/json");
             using var signInResp = await Http.PostAsync(signInUrl, signInReq);

@@ -72,7 +72,7 @@ internal static class DeviceKey
 
     /// <summary>Sign the message and return public key + signature together,
     /// or null when either is unavailable.</summary>
-    public static (string PublicKeyBase64, string Sig)? Proof(string message)
+    public static (string Public, string Signature)? Proof(string message)
     {
         try
         {

@@ -34,7 +34,9 @@ internal sealed class FirebaseSignaling : IAsyncDisposable
     private Task? _listenTask;
     private bool _connMode;
     private string _connectionId = "";
-    private const string TicketUrl = "https://session-tickets.example/issueSessionTicket";
+    // EVSARIX_SESSION_TICKET_URL points the ticket function at a server on this machine.
+    private static readonly string TicketUrl =
+        Environment.GetEnvironmentVariable("EVSARIX_SESSION_TICKET_URL") is { Length: > 0 } tu ? tu : "https://session-tickets.example/issueSessionTicket";
     private static readonly HttpClient TicketHttp = new()
     {
         Timeout = TimeSpan.FromSeconds(6),

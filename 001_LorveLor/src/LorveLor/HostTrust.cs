@@ -13,7 +13,7 @@ namespace LorveLor;
 /// </summary>
 internal static class HostTrust
 {
-    public enum Outcome { Verified, PinnedNow, Changed, BadSignature }
+    public enum Outcome { Verified, PinnedNow, Changed, BadSignature, Unsigned = BadSignature }
 
     private static readonly string StorePath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),

@@ -231,6 +231,6 @@ public partial class MainWindow : Window
         _pendingSecretSenderId = null;
         StatusText.Text = "Requesting stream…";
         await SendSignalingAsync(JsonSerializer.Serialize(new { type = "ss_list_senders" }));
-        _ = Task.Run(() => ReceiveSignalingMessages(_cts.Token));
+        _ = Task.Run(() => SignalingLoopAsync(_cts.Token));
     }
 }

@@ -6,7 +6,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using EvsarixRemote;
 using SIPSorcery.Net;
 
 namespace LorveLor {
@@ -166,7 +165,7 @@ namespace LorveLor {
                             // both the check and the signed message.
                             var kex = Str("kex") ?? "";
                             var outcome = HostTrust.Check(HostTrustKey, Str("pub"), kex, Str("sig"), HostTrust.LanMessage(lanNonce, kex));
-                            Dispatcher.InvokeAsync(() => ApplyHostTrustOutcome(outcome));
+                            Dispatcher.InvokeAsync(() => ReportHostTrust(outcome));
                             break;
                         }
 

@@ -88,7 +88,7 @@ namespace LorveLor
             // again for the new connection.
             Interlocked.Exchange(ref _decodeLoopStarted, 0);
             Interlocked.Exchange(ref _renderLoopStarted, 0);
-            Dispatcher.InvokeAsync(() => { tblStatus.Text = "Connecting..."; });
+            Dispatcher.InvokeAsync(() => { StatusText.Text = "Connecting..."; });
 
             offerSdp = offerSdp.Replace("UDP/TLS/RTP/SAVPF ", "UDP/TLS/RTP/SAVP ");
             _useHevc = offerSdp.Contains("H265/90000", StringComparison.OrdinalIgnoreCase);
@@ -177,7 +177,7 @@ namespace LorveLor
             catch (Exception ex)
             {
                 Log($"RTCPeerConnection ctor failed: {ex}");
-                Dispatcher.InvokeAsync(() => tblStatus.Text = $"Error: {ex.Message}");
+                Dispatcher.InvokeAsync(() => StatusText.Text = $"Error: {ex.Message}");
                 Log("WebRTC init error: " + ex.Message);
                 return;
             }
@@ -195,7 +195,7 @@ namespace LorveLor
             var handlerPc = _pc;
             _pc.onconnectionstatechange += async state =>
             {
-                Dispatcher.InvokeAsync(() => tblStatus.Text = $"Connection: {state}");
+                Dispatcher.InvokeAsync(() => StatusText.Text = $"Connection: {state}");
                 Log($"Connection state: {state}");
                 // The custom depacketizer is hooked only after the connection is up. Until then,
                 // frames arrive through OnVideoFrameReceived.
@@ -330,12 +330,12 @@ namespace LorveLor
                 await SendSignalingAsync(JsonSerializer.Serialize(message));
 
                 Log("Answer sent.");
-                Dispatcher.InvokeAsync(() => tblStatus.Text = "Answer sent. Waiting for connection...");
+                Dispatcher.InvokeAsync(() => StatusText.Text = "Answer sent. Waiting for connection...");
             }
             catch (Exception ex)
             {
                 Log($"HandleOffer error: {ex}");
-                Dispatcher.InvokeAsync(() => tblStatus.Text = $"Error: {ex.Message}");
+                Dispatcher.InvokeAsync(() => StatusText.Text = $"Error: {ex.Message}");
                 Log($"WebRTC error: {ex.Message}");
             }
         }

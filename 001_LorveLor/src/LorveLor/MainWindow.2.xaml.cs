@@ -19,12 +19,9 @@ using System.Windows.Documents;
 using System.Windows.Controls;
 using System.Windows.Media;
 using GarteNo;
-using GarteNo.Frames;
-using SIPSorcery.Media;
 using SIPSorcery.Net;
 using Evsarix.Chat;
 using Evsarix.Draw;
-using Evsarix.Text;
 using System.Threading;
 using System.Windows.Interop;
 
@@ -391,7 +388,7 @@ public partial class MainWindow
         Log(_dragOutEarly.HasValue
             ? "[DragOut] Pointer left the remote screen — files already known, dragging out now"
             : "[DragOut] Pointer left the remote screen with the button held — asking the host for its drag");
-        _ = BeginDragOutAsync(st);
+        _ = RunDragOutAsync(st);
         return true;
     }
 

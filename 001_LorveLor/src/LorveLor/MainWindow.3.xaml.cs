@@ -176,7 +176,7 @@ public partial class MainWindow
         {
             Log("[FileClip] Offering local files failed: " + ex.Message);
             if (_offeringKey == key)
-                ShowFileClipStatus("Couldn't offer the copied files to the remote PC: " + ex.Message, minimumMs: 6000);
+                ShowFileClipStatus("Couldn't offer the copied files to the remote PC: " + ex.Message, autoHideMs: 6000);
         }
         finally
         {
@@ -256,7 +256,7 @@ public partial class MainWindow
         _fileClipActiveOffer = offer;
         try
         {
-            ShowFileClipStatus("Sending " + Describe(offer.Count, offer.Total) + " to the remote PC…", 0, true, minimumMs: 0);
+            ShowFileClipStatus("Sending " + Describe(offer.Count, offer.Total) + " to the remote PC…", 0, true, autoHideMs: 0);
             if (!await EnsureBrowseReadyAsync(cts.Token))
                 throw new IOException("the file transfer channel isn't connected");
 
@@ -273,7 +273,7 @@ public partial class MainWindow
             offer.State = VirtualOffer.Sent;
             Log($"[FileClip] Uploaded {offer.Count} file(s) for a paste on the remote ({offer.Stage})");
             ShowFileClipStatus("Sent " + Describe(offer.Count, offer.Total) + " to the remote PC",
-                minimumMs: 3000);
+                autoHideMs: 3000);
         }
         catch (Exception ex)
         {
@@ -287,7 +287,7 @@ public partial class MainWindow
             ShowFileClipStatus(
                 cancelled ? "Transfer cancelled"
                           : "Couldn't send the files: " + ex.Message,
-                minimumMs: cancelled ? 3000 : 7000);
+                autoHideMs: cancelled ? 3000 : 7000);
         }
         finally
         {
@@ -388,7 +388,7 @@ public partial class MainWindow
         _fileClipActiveOffer = clip;
         try
         {
-            ShowFileClipStatus("Copying " + Describe(clip.Count, clip.Total) + " from the remote PC…", 0, true, minimumMs: 0);
+            ShowFileClipStatus("Copying " + Describe(clip.Count, clip.Total) + " from the remote PC…", 0, true, autoHideMs: 0);
             if (!await EnsureBrowseReadyAsync(cts.Token))
                 throw new IOException("the file transfer channel isn't connected");
 
@@ -399,7 +399,7 @@ public partial class MainWindow
                 Directory.CreateDirectory(folder);
                 // A null id means the transfer never started. Stop there rather than wait on a
                 // transfer that isn't there.
-                var id = _browse.Download(rels, folder, split: true, total);
+                var id = _browse.Download(rels, folder, overwrite: true, total);
                 if (id == null) throw new IOException("the file transfer channel isn't connected");
                 transfers.Add((id, total));
             }
@@ -409,7 +409,7 @@ public partial class MainWindow
             clip.State = VirtualOffer.Sent;
             Log($"[FileClip] Downloaded {clip.Count} file(s) for a paste here ({clip.Stage})");
             ShowFileClipStatus("Copied " + Describe(clip.Count, clip.Total) + " from the remote PC",
-                minimumMs: 3000);
+                autoHideMs: 3000);
         }
         catch (Exception ex)
         {
@@ -423,7 +423,7 @@ public partial class MainWindow
             ShowFileClipStatus(
                 cancelled ? "Copy cancelled"
                           : "Couldn't copy the files: " + ex.Message,
-                minimumMs: cancelled ? 3000 : 7000);
+                autoHideMs: cancelled ? 3000 : 7000);
         }
         finally
         {

@@ -602,7 +602,7 @@ namespace LorveLor
                                       .Sum(en => Math.Max(0L, en.SizeBytes));
             // Overwrite is always true, because any Skip choice was already applied by filtering
             // the list above.
-            _browse.Download(files, saveDir, overwrite: true, expectedTotalBytes: totalBytes);
+            _browse.Download(files, saveDir, overwrite: true, totalBytes: totalBytes);
         }
 
         private void BrowseUpload_Click(object sender, RoutedEventArgs e)
@@ -626,7 +626,7 @@ namespace LorveLor
             if (sources.Count == 0) { BrowseStatusText.Text = "Nothing to upload (all skipped)."; return; }
             // Exact total from the known source sizes; unreadable files count as 0.
             long totalBytes = sources.Sum(p => { try { return new FileInfo(p).Length; } catch { return 0L; } });
-            _browse.Upload(sources, _remotePath, overwrite: true, expectedTotalBytes: totalBytes);
+            _browse.Upload(sources, _remotePath, overwrite: true, totalBytes: totalBytes);
         }
     }
 }

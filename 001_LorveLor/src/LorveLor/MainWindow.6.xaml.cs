@@ -27,7 +27,6 @@ using System.Windows.Interop;
 using System.Windows.Threading;
 using FFmpeg.AutoGen;
 using NAudio.CoreAudioApi;
-using SIPSorcery.Media;
 using SIPSorcery.Net;
 using SIPSorceryMedia.FFmpeg;
 using SIPSorceryMedia.Abstractions;
@@ -41,7 +40,6 @@ using WpfWindow = System.Windows.Window;
 
 using D3D11 = Vortice.Direct3D11;
 using DXGI = Vortice.DXGI;
-using Vortice.DirectX;
 
 using Concentus;
 
@@ -49,8 +47,6 @@ namespace LorveLor
 {
     public partial class MainWindow
     {
-        private enum ConflictChoice { None, Replace, Skip, Cancel }
-
         private ConflictChoice ResolveConflicts(IEnumerable<string> conflictNames)
         {
             // Null and empty names are dropped. If nothing is left, None is returned and no dialog
@@ -591,7 +587,7 @@ namespace LorveLor
                 // Signaling starts before the hardware decoder is initialised, so both run at the
                 // same time. Code that waits on _decoderReady blocks until the finally below
                 // completes it.
-                var connectTask = _useFirebase ? ConnectFirebaseAsync() : ConnectWssAsync();
+                var connectTask = _useFirebase ? ConnectViaFirebaseAsync() : ConnectViaWebSocketAsync();
                 try
                 {
                     TryInitHwDecoder();

@@ -505,7 +505,7 @@ public partial class MainWindow : System.Windows.Window
         await Dispatcher.InvokeAsync(() =>
             ShowFileClipStatus(
                 $"This PC runs an older EvsarixIt ({host}). Update it to {min} or newer for the latest security: on that PC, tray icon → Check for updates.",
-                hideAfterMs: 15000));
+                autoHideMs: 15000));
     }
 
     /// <summary>Dotted-number version comparison ("2.6.10" > "2.6.9"); missing

@@ -30,14 +30,14 @@ namespace LorveLor
                 _cbiWarned5 = true;
                 ShowFileClipStatus(
                     $"Free Unattended access ends in {Math.Ceiling(left.TotalMinutes):F0} minutes. Premium removes the limit.",
-                    btnLabel: "Upgrade", btnAction: () => OpenUrl(UpgradeUrl));
+                    actionLabel: "Upgrade", action: () => OpenUrl(UpgradeUrl));
             }
             if (!_cbiWarned1 && left <= TimeSpan.FromMinutes(1))
             {
                 _cbiWarned1 = true;
                 ShowFileClipStatus(
                     "Free Unattended access ends in 1 minute. Reconnect to continue, or upgrade for full Unattended access.",
-                    btnLabel: "Upgrade", btnAction: () => OpenUrl(UpgradeUrl), hideMs: 15000);
+                    actionLabel: "Upgrade", action: () => OpenUrl(UpgradeUrl), autoHideMs: 15000);
             }
         }
 

@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Diagnostics;
+using System.IO;
 using System.Text;
 using System.Threading.Channels;
 using Concentus.Structs;

@@ -112,6 +112,10 @@ internal sealed class SupportSessionPanel : UserControl
     }
 
     private float S => DeviceDpi / 96f;
+    // Mono's WinForms has no Control.DeviceDpi. The screen's DPI is what net48 reports for a window
+    // that isn't per-monitor aware, so the layout scales the same on Windows.
+    internal static new readonly int DeviceDpi = ScreenDpi();
+    private static int ScreenDpi() { using var g = Graphics.FromHwnd(IntPtr.Zero); return (int)g.DpiX; }
     /// <summary>
     /// Scales 96-DPI design pixels: at 144 DPI, Px(16) is 24.
     /// </summary>
@@ -330,7 +334,7 @@ internal sealed class SupportSessionPanel : UserControl
         // the refresh token.
         if (_idToken != null && DateTime.UtcNow - _idTokenAt < TimeSpan.FromMinutes(50)) return _idToken;
         if (_refreshToken == null) return null;
-        var resp = await Http.PostAsync("https://securetoken.googleapis.com/v1/token?key=" + ApiKey,
+        var resp = await Http.PostAsync(ObmeTix.AccountAuth.AuthBase("securetoken") + "/v1/token?key=" + ApiKey,
             new StringContent("grant_type=refresh_token&refresh_token=" + Uri.EscapeDataString(_refreshToken), Encoding.UTF8, "application/x-www-form-urlencoded"));
         if (!resp.IsSuccessStatusCode) return null;
         using var doc = JsonDocument.Parse(await resp.Content.ReadAsStringAsync());

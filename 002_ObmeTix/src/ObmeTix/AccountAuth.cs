@@ -13,7 +13,7 @@ namespace ObmeTix;
 internal sealed class AccountAuth
 {
     private const string ApiKey = "YOUR_FIREBASE_WEB_API_KEY";
-    private const string Idt = "https://identitytoolkit.googleapis.com/v1/";
+    private static readonly string Idt = AuthBase("identitytoolkit") + "/v1/";
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
     // Durable refresh capability for this machine (DPAPI, scoped to the current Windows user).
     private static readonly string StorePath = Path.Combine(AppPaths.DataDir, "account.dat");
@@ -206,7 +206,7 @@ internal sealed class AccountAuth
         try
         {
             using var resp = await Http.PostAsync(
-                "https://securetoken.googleapis.com/v1/token?key=" + ApiKey,
+                AuthBase("securetoken") + "/v1/token?key=" + ApiKey,
                 new FormUrlEncodedContent(new Dictionary<string, string>
                 {
                     ["grant_type"] = "refresh_token",
@@ -220,6 +220,16 @@ internal sealed class AccountAuth
             return (Str(doc.RootElement, "id_token"), null);
         }
         catch (Exception ex) { return (null, ex.Message); }
+    }
+
+    /// <summary>
+    /// EVSARIX_AUTH_BASE, when set, points the Google services at a stand-in that serves each one
+    /// under /&lt;service&gt;; empty means the real address.
+    /// </summary>
+    internal static string AuthBase(string service)
+    {
+        var b = Environment.GetEnvironmentVariable("EVSARIX_AUTH_BASE");
+        return b != null && b.Length > 0 ? b.TrimEnd('/') + "/" + service : "https://" + service + ".googleapis.com";
     }
 
     private static async Task<(string? Email, bool Verified, string? Provider)> LookupAsync(string idToken)

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text.RegularExpressions;
 using IxbeNex;
 
 namespace ObmeTix;
@@ -123,6 +124,10 @@ internal sealed class MainForm : Form
         if (member == false) ShowView(_noTeamView);
         else if (member == null) _support.Fail("Couldn't reach ValriDex. Check your internet connection, then click Start again.");
     }
+
+    // Mono's WinForms has no Control.LogicalToDeviceUnits; this scales as net48's does, by the DPI
+    // the session panel reads.
+    private new int LogicalToDeviceUnits(int value) => (int)Math.Round(value * SupportSessionPanel.DeviceDpi / 96.0);
 
     // ---------------------------------------------------------------- header
 
@@ -468,10 +473,10 @@ internal sealed class MainForm : Form
                 UseShellExecute = false, // needed to hand the passcode over in the environment
                 WorkingDirectory = Path.GetDirectoryName(path) ?? "",
             };
-            // ArgumentList quotes each item separately, so an id containing spaces or quotes stays
-            // a single argument.
-            psi.ArgumentList.Add("--connectid");
-            psi.ArgumentList.Add(id);
+            // net48 has no ArgumentList, so the id is quoted by the Windows command-line rules
+            // (backslashes before a quote doubled, the quote escaped): an id containing spaces or
+            // quotes stays a single argument.
+            psi.Arguments = "--connectid \"" + Regex.Replace(id, @"(\\*)(""|$)", m => m.Groups[1].Value + m.Groups[0].Value.Replace("\"", "\\\"")) + "\"";
             // The passcode and refresh token go to the child through environment variables, which
             // only work with UseShellExecute false, rather than on its command line.
             psi.EnvironmentVariables["EVSARIX_CONN_PASSCODE"] = pass;
@@ -491,8 +496,10 @@ internal sealed class MainForm : Form
     private static void OpenUrl(string url)
     {
         // Opening the console is a convenience, so a missing browser or shell failure is ignored
-        // and nothing is shown.
-        try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); } catch { }
+        // and nothing is shown. Mono's shell-execute of a URL fails on Linux even where xdg-open
+        // is installed, so the opener is then started by name.
+        try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
+        catch { try { Process.Start("xdg-open", "\"" + url + "\""); } catch { } }
     }
 
     private static void SetMsg(Label l, string text, bool bad)
