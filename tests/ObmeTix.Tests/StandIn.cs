@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Text.Json;
@@ -35,15 +34,14 @@ public sealed class StandIn : IDisposable
         Temp = Path.Combine(Path.GetTempPath(), "obmetix-tests-" + Guid.NewGuid().ToString("N").Substring(0, 8));
         Directory.CreateDirectory(Path.Combine(Temp, "bin"));
 
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        Base = $"http://127.0.0.1:{((IPEndPoint)l.LocalEndpoint).Port}";
-        l.Stop();
-        var psi = new ProcessStartInfo("dotnet", $"\"{Meta("BackendDll")}\" --urls {Base}") { UseShellExecute = false, RedirectStandardOutput = true };
+        // Port 0: Kestrel picks a free port and names it in its start-up log.
+        var psi = new ProcessStartInfo("dotnet", $"\"{Meta("BackendDll")}\" --urls http://127.0.0.1:0") { UseShellExecute = false, RedirectStandardOutput = true };
         psi.EnvironmentVariables["EVSARIX_BACKEND_LOG"] = Path.Combine(Temp, "backend.log");
         _backend = Process.Start(psi)!;
-        _backend.OutputDataReceived += (_, _) => { };
-        _backend.BeginOutputReadLine();
+        string? line;
+        while ((line = _backend.StandardOutput.ReadLine()) != null && !line.Contains("Now listening on: ")) { }
+        Base = line?.Substring(line.IndexOf("http", StringComparison.Ordinal)).Trim() ?? throw new InvalidOperationException("the stand-in didn't start");
+        _ = _backend.StandardOutput.ReadToEndAsync();   // keep its pipe drained
 
         var opener = Path.Combine(Temp, "bin", "xdg-open");
         File.WriteAllText(opener, $"#!/bin/sh\necho \"$1\" >> '{OpenedLog}'\n");
@@ -54,14 +52,6 @@ public sealed class StandIn : IDisposable
         Environment.SetEnvironmentVariable("EVSARIX_SUPPORT_FN_BASE", Base);
         Environment.SetEnvironmentVariable("EVSARIX_QS_VIEWER", Path.Combine(Meta("RepoRoot"), "stubs", "viewer-standin"));
         Environment.SetEnvironmentVariable("EVSARIX_VIEWER_STANDIN_LOG", ViewerLog);
-
-        var end = DateTime.UtcNow.AddSeconds(60);
-        while (true)
-        {
-            try { if (Http.GetAsync(Base + "/control/outbox?email=x").Result.IsSuccessStatusCode) break; }
-            catch when (DateTime.UtcNow < end) { }
-            Thread.Sleep(200);
-        }
     }
 
     public void Dispose()

@@ -139,11 +139,3 @@ internal sealed unsafe class AacAudioEncoder : IAacEncoder
     }
 }
 
-#if !WINDOWS
-// Off Windows there is no Media Foundation (AacEncoders.cs builds on Windows only), so FFmpeg's
-// encoder is the only AAC source.
-internal static class AacEncoders
-{
-    public static IAacEncoder? TryCreate(Action<string>? log) => AacAudioEncoder.TryCreate(log);
-}
-#endif

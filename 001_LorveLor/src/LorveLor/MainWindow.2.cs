@@ -88,7 +88,7 @@ namespace LorveLor
             // again for the new connection.
             Interlocked.Exchange(ref _decodeLoopStarted, 0);
             Interlocked.Exchange(ref _renderLoopStarted, 0);
-            Dispatcher.InvokeAsync(() => { StatusText.Text = "Connecting..."; });
+            Dispatcher.InvokeAsync(ShowNegotiatingStatus);
 
             offerSdp = offerSdp.Replace("UDP/TLS/RTP/SAVPF ", "UDP/TLS/RTP/SAVP ");
             _useHevc = offerSdp.Contains("H265/90000", StringComparison.OrdinalIgnoreCase);
@@ -177,7 +177,7 @@ namespace LorveLor
             catch (Exception ex)
             {
                 Log($"RTCPeerConnection ctor failed: {ex}");
-                Dispatcher.InvokeAsync(() => StatusText.Text = $"Error: {ex.Message}");
+                Dispatcher.InvokeAsync(ShowStartFailedStatus);
                 Log("WebRTC init error: " + ex.Message);
                 return;
             }
@@ -195,7 +195,7 @@ namespace LorveLor
             var handlerPc = _pc;
             _pc.onconnectionstatechange += async state =>
             {
-                Dispatcher.InvokeAsync(() => StatusText.Text = $"Connection: {state}");
+                Dispatcher.InvokeAsync(() => ApplyPeerConnectionState(handlerPc, state));
                 Log($"Connection state: {state}");
                 // The custom depacketizer is hooked only after the connection is up. Until then,
                 // frames arrive through OnVideoFrameReceived.
@@ -214,6 +214,8 @@ namespace LorveLor
             _pc.onicecandidate += async candidate =>
             {
                 if (candidate == null) { return; }
+                // Link-local, secondary-NIC/VPN and non-global IPv6 host candidates only stall ICE.
+                if (ShouldDropLocalCandidate(candidate.ToString())) { return; }
                 try
                 {
                     var candidateData = new { candidate = candidate.ToString(), sdpMid = candidate.sdpMid, sdpMLineIndex = (int)candidate.sdpMLineIndex };
@@ -236,12 +238,12 @@ namespace LorveLor
             {
                 if (_useHevc)
                 {
-                    _hevcDepacketizer = new HevcRtpDepacketizer(OnVideoNalUnitReceived, Log, OnRtpPacketLoss, () => _senderIntraRefreshActive);
+                    _hevcDepacketizer = new HevcRtpDepacketizer(OnVideoNalUnitReceived, Log, OnRtpPacketLoss, () => Interlocked.Read(ref _decodeSuccessCount) > 0);
                     _h264Depacketizer = null;
                 }
                 else
                 {
-                    _h264Depacketizer = new H264RtpDepacketizer(OnVideoNalUnitReceived, Log, OnRtpPacketLoss, () => _senderIntraRefreshActive);
+                    _h264Depacketizer = new H264RtpDepacketizer(OnVideoNalUnitReceived, Log, OnRtpPacketLoss, () => Interlocked.Read(ref _decodeSuccessCount) > 0);
                     _hevcDepacketizer = null;
                 }
             }
@@ -277,29 +279,14 @@ namespace LorveLor
                         DebugConsoleController.SetInputDataChannelOpen(false);
                         Log("[InputDC] Input data channel closed");
                     };
-                    dc.onmessage += (ch, proto, data) =>
-                    {
-                        Log($"[InputDC] Received {data?.Length ?? 0} bytes");
-                    };
-                }
-                else if (string.Equals(dc.label, "audio", StringComparison.OrdinalIgnoreCase))
-                {
-                    _audioDc = dc;
-                    Log($"[Audio] Audio data channel attached (state={dc.readyState})");
-                    dc.onopen += () => Log("[Audio] Audio data channel opened");
-                    dc.onclose += () =>
-                    {
-                        Log("[Audio] Audio data channel closed");
-                        DisposeAudioPlayer();
-                    };
-                    dc.onmessage += (ch, proto, data) =>
-                    {
-                        HandleAudioMessage(dc, data);
-                    };
+                    // The full router takes the channel's messages and the viewer's opening handshake.
+                    OnRemoteDataChannel(dc);
                 }
                 else
                 {
-                    Log($"[InputDC] Ignoring unexpected data channel label={dc.label}");
+                    // Every other channel (audio, chat, voice, clipboard, video, video-qoi, auth)
+                    // goes to the full router; its audio case also feeds the recorder.
+                    OnRemoteDataChannel(dc);
                 }
             };
 
@@ -335,7 +322,7 @@ namespace LorveLor
             catch (Exception ex)
             {
                 Log($"HandleOffer error: {ex}");
-                Dispatcher.InvokeAsync(() => StatusText.Text = $"Error: {ex.Message}");
+                Dispatcher.InvokeAsync(ShowStartFailedStatus);
                 Log($"WebRTC error: {ex.Message}");
             }
         }

@@ -57,6 +57,9 @@ public partial class MainWindow
             return;
         }
 
+        // Clipboard pastes and drags start transfers before the Files tab may ever have opened;
+        // their rows need the lists bound (and the "No downloads." texts hooked) first.
+        InitTransferLists();
         var client = new BrowseClient(_firebase, Log, () => false);
         _browse = client;
         // A new client gets one fresh chance to restore the saved remote folders.

@@ -244,6 +244,14 @@ namespace LorveLor
             Log("[Menu] Cursor baking " + (_remoteCursorBakeEnabled ? "enabled" : "disabled"));
         }
 
+        private void MenuScreenshot_Click(object sender, RoutedEventArgs e)
+        {
+            ActionMenuPopup.IsOpen = false;
+            // The screenshot copies the screen itself, so it waits until the closed menu is no
+            // longer drawn over the video.
+            Dispatcher.BeginInvoke(new Action(TrySaveScreenshot), DispatcherPriority.ContextIdle);
+        }
+
         private bool ConfirmAction(string message, string title)
         {
             return System.Windows.MessageBox.Show(

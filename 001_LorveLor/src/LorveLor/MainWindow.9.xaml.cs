@@ -283,6 +283,12 @@ namespace LorveLor
                 _autoReconnectCts?.Cancel();
                 _autoReconnectCts = null;
                 }
+            else if (state == RTCPeerConnectionState.failed)
+                {
+                // ICE gave up on this connection: tear it down and let the auto-reconnect backoff
+                // bring the session back.
+                Disconnect(false);
+                }
             }
 
         private static ComboBoxItem MakeComboItem(string content, string tag, Style itemStyle)
@@ -404,7 +410,7 @@ namespace LorveLor
             try
                 {
                 string line =
-                    JsonSerializer.Serialize(new { t = "dragout_begin", paths = st.Id });
+                    JsonSerializer.Serialize(new { type = "dragout_begin", id = st.Id });
                 JsonElement? j;
                 // If an early reply is already cached, it is used right away. The request is still
                 // sent, and its eventual answer is only logged as a host cancel.
@@ -477,6 +483,9 @@ namespace LorveLor
                     {
                     var ido = GarteNo.VirtualFileClipboard.CreateDataObject(stage, items);
                     GarteNo.DragImage.Apply(ido, ParseDragImage(je));
+                    // The pointer may be standing still outside the window; OLE's drag loop finds
+                    // the target under it only on a move.
+                    NudgeCursor();
                     int hr = DoDragDrop(ido, new LocalDropSource(), DROPEFFECT_COPY, out effect);
                     Log($"[DragOut] Local drag ended hr=0x{hr:X8} effect={effect}");
                     }

@@ -225,6 +225,8 @@ namespace LorveLor
             ApplyCustomTitleBarIfEnabled();
             Loaded += MainWindow_Loaded;
             Closing += MainWindow_Closing;
+            // A resized window re-fits the video host and tells the host the new render size.
+            VideoHost.SizeChanged += (_, _) => RefitVideo();
         }
 
         private async void MainWindow_Loaded(object sender, RoutedEventArgs e)

@@ -72,6 +72,23 @@ namespace LorveLor
             SendAbsoluteMousePosition(x, y, frameW, frameH);
         }
 
+        // The WPF picture (GPU presenter or software bitmap) gets the pointer here; the D3D11 video
+        // window reports its own. Buttons as the monitor windows send them: 0 left, 1 right.
+        private void VideoImage_MouseMove(object sender, MouseEventArgs e) => SendImagePointerMove(e.GetPosition(ActiveVideoImage));
+
+        private void VideoImage_MouseButton(object sender, MouseButtonEventArgs e)
+        {
+            if (e.ChangedButton is not (MouseButton.Left or MouseButton.Right)) return;
+            bool down = e.ButtonState == MouseButtonState.Pressed;
+            if (down) SendImagePointerMove(e.GetPosition(ActiveVideoImage));
+            SendInput(new byte[] { (byte)(down ? 4 : 10), (byte)(e.ChangedButton == MouseButton.Right ? 1 : 0), 0 });
+            // Captured so the release still comes here when it happens off the picture.
+            if (down) ((UIElement)sender).CaptureMouse();
+            else ((UIElement)sender).ReleaseMouseCapture();
+        }
+
+        private void VideoImage_MouseWheel(object sender, MouseWheelEventArgs e) => D3D11VideoWindow_MouseWheel(e.Delta);
+
         private void SendD3D11KeyState(ushort vk, bool down)
         {
             var pkt = new byte[3];
@@ -143,10 +160,16 @@ namespace LorveLor
             switch (btn)
             {
                 case 0:
-                case 4:
                     SendD3D11AbsoluteMousePosition(x, y, cw, ch);
                     OnDragOutLeftDown();
                     SendInput(new byte[] { 4, 0, 0 });
+                    break;
+                case 4:
+                    // The window swallows the left-up after a double-click, so the second click
+                    // goes out whole; it starts no drag-out.
+                    SendD3D11AbsoluteMousePosition(x, y, cw, ch);
+                    SendInput(new byte[] { 4, 0, 0 });
+                    SendInput(new byte[] { 10, 0, 0 });
                     break;
                 case 1:
                     SendD3D11AbsoluteMousePosition(x, y, cw, ch);

@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
@@ -231,16 +232,6 @@ namespace LorveLor
 
         // ---- remote audio ----
 
-        // The older offer handler's "audio" channel: [i64 ts][Opus]; a message from a replaced
-        // channel is dropped.
-        private void HandleAudioMessage(RTCDataChannel dc, byte[] data)
-        {
-            AddRx(data?.Length ?? 0);
-            if (!ReferenceEquals(dc, _audioDc) || data == null) return;
-            if (_audioPlayer == null) Dispatcher.InvokeAsync(EnsureAudioPlayer);
-            SubmitRemoteAudio(data);
-        }
-
         // UI thread. One player per audio channel, on the speaker chosen for calls (default when
         // none); its jitter-buffer pressure is passed on so the host's uploads can back off.
         private void EnsureAudioPlayer()
@@ -343,6 +334,67 @@ namespace LorveLor
             };
             prompt.Show();
             Log("[Call] incoming call from " + name);
+        }
+
+        // The call's microphone and speaker and their volumes, saved for later calls too.
+        private void AudioDevicesButton_Click(object sender, RoutedEventArgs e)
+        {
+            var (savedMic, savedSpeaker) = EvsarixAudioDevices.Load(AudioPrefsPath);
+            var panel = new StackPanel { Margin = new Thickness(18) };
+            ComboBox Picker(string label, DataFlow flow, string? saved)
+            {
+                var devices = EvsarixAudioDevices.List(flow);
+                var box = new ComboBox { Margin = new Thickness(0, 4, 0, 10) };
+                // The empty tag is no choice: the Windows default.
+                box.Items.Add(MakeComboItem("Windows default", "", null!));
+                foreach (var d in devices)
+                    box.Items.Add(MakeComboItem(d.IsDefault ? d.Name + " (default)" : d.Name, d.Id, null!));
+                string selected = EvsarixAudioDevices.EffectiveSelection(devices, saved) ?? "";
+                box.SelectedItem = box.Items.OfType<ComboBoxItem>().FirstOrDefault(i => (string)i.Tag == selected) ?? box.Items[0];
+                panel.Children.Add(new TextBlock { Text = label });
+                panel.Children.Add(box);
+                return box;
+            }
+            Slider Volume(string label, float value)
+            {
+                // A gain from 0 to 2 (1 = unity), as EvsarixAudioDevices keeps it.
+                var slider = new Slider { Minimum = 0, Maximum = 2, Value = value, Margin = new Thickness(0, 4, 0, 10) };
+                panel.Children.Add(new TextBlock { Text = label });
+                panel.Children.Add(slider);
+                return slider;
+            }
+            var micBox = Picker("Microphone", DataFlow.Capture, savedMic);
+            var micSlider = Volume("Microphone volume", _micVolume);
+            var speakerBox = Picker("Speaker", DataFlow.Render, savedSpeaker);
+            var speakerSlider = Volume("Speaker volume", _speakerVolume);
+            var save = new Button { Content = "Save", IsDefault = true, MinWidth = 92, HorizontalAlignment = HorizontalAlignment.Right };
+            panel.Children.Add(save);
+            var dlg = new Window
+            {
+                Title = "Audio devices", Width = 380, SizeToContent = SizeToContent.Height, ResizeMode = ResizeMode.NoResize,
+                WindowStartupLocation = WindowStartupLocation.CenterOwner, Owner = this, Content = panel,
+            };
+            save.Click += (_, _) => dlg.DialogResult = true;
+            if (dlg.ShowDialog() != true) return;
+
+            string? mic = (micBox.SelectedItem as ComboBoxItem)?.Tag as string;
+            string? speaker = (speakerBox.SelectedItem as ComboBoxItem)?.Tag as string;
+            if (string.IsNullOrEmpty(mic)) mic = null;
+            if (string.IsNullOrEmpty(speaker)) speaker = null;
+            _micVolume = (float)micSlider.Value;
+            _speakerVolume = (float)speakerSlider.Value;
+            EvsarixAudioDevices.Save(AudioPrefsPath, mic, speaker);
+            EvsarixAudioDevices.SaveVolumes(AudioPrefsPath, _micVolume, _speakerVolume);
+            _speakerDeviceId = speaker;
+            if (_mic != null)
+            {
+                _mic.PreferredDeviceId = mic;
+                _mic.Volume = _micVolume;
+            }
+            if (_voicePlayer != null) _voicePlayer.Volume = _speakerVolume;
+            // A voice player left on another speaker is dropped; the next voice packet opens it on
+            // the chosen one.
+            OnAudioDevicesChanged();
         }
     }
 }

@@ -612,6 +612,12 @@ public partial class MainWindow
 
     private void UpdateTheatreButton()
     {
+        if (TheatreButton == null)
+            return;
+        TheatreButton.Content = _theatreMode ? "🎬  Theatre: On" : "🎬  Theatre";
+        TheatreButton.ToolTip = _theatreMode
+            ? "Theatre mode is on: the picture waits for the sound so the two stay in sync. Click for the lowest delay."
+            : "Theatre mode: keep the picture in sync with the sound (adds a little delay)";
     }
 
     private void AttachVoiceChannel(RTCDataChannel dc)

@@ -289,6 +289,8 @@ namespace LorveLor
                 if (_awaitingFirstFrame) return;   // a new connect started in the meantime
                 _hadFirstFrame = true;
                 TrayStatusPipe.Report("connected");
+                // The screen is up: a "waiting for the screen" text (secret key, subscribe) is stale.
+                RefreshConnectedStatus();
                 ScreenDisconnectedOverlay.Visibility = Visibility.Collapsed;
                 ReconnectSpinner.Visibility = Visibility.Collapsed;
                 CenterReconnectButton.Visibility = Visibility.Visible;  // connected now — ⟳ back for a new connection
