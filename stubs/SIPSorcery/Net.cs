@@ -10,7 +10,7 @@ using SIPSorceryMedia.Abstractions;
 namespace SIPSorcery.Net;
 
 public enum RTCPeerConnectionState { @new, connected, disconnected, failed, closed }
-public enum RTCIceConnectionState { @new, closed }
+public enum RTCIceConnectionState { closed }
 public enum RTCIceGatheringState { @new }
 public enum RTCIceTransportPolicy { all, relay }
 public enum RTCSdpType { offer, answer }

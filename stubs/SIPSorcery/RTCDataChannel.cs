@@ -2,8 +2,8 @@
 // channel never opens, and send() drops the data without throwing.
 namespace SIPSorcery.Net;
 
-public enum RTCDataChannelState { connecting, open, closing, closed }
-public enum DataChannelPayloadProtocols { WebRTC_String, WebRTC_Binary }
+public enum RTCDataChannelState { connecting, open, closed }
+public enum DataChannelPayloadProtocols { WebRTC_Binary }
 
 public class RTCDataChannel
 {

@@ -685,7 +685,7 @@ public sealed partial class D3D11VideoWindow : HwndHost, IDisposable
     /// Backspace, Tab, Enter, Shift, Ctrl, Alt, CapsLock, Esc, paging and arrow keys, Insert,
     /// Delete, the Windows keys, F1 to F12, and the left and right Shift, Ctrl and Alt variants.
     /// </summary>
-    private static bool IsForwardedControlVirtualKey(ushort vk)
+    internal static bool IsForwardedControlVirtualKey(ushort vk)
     {
         return vk is
             8 or 9 or 13 or 16 or 17 or 18 or 20 or 27 or

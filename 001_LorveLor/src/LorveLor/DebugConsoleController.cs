@@ -44,7 +44,7 @@ internal static class DebugConsoleController
 
     private static void OnMessage(RTCDataChannel dc, byte[]? data)
     {
-        if (data == null || data.Length == 0 || data.Length > 4096) return;
+        if (data == null || data.Length == 0) return;
         string? t;
         try
         {

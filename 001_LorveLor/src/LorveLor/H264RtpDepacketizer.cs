@@ -52,7 +52,7 @@ namespace LorveLor
         private const int LiveMaxReorderDelayMs = 1500;
         private const int LiveFragmentMaxReorderDelayMs = 2000;
         private const int LiveIdrFragmentMaxReorderDelayMs = 2500;
-        private readonly record struct BufferedRtpPacket(byte[] Payload, bool MarkerBit);
+        private readonly record struct BufferedRtpPacket(byte[] Payload);
 
         public H264RtpDepacketizer(Action<byte[]> onCompleteNalUnit, Action<string>? logger = null, Action? onPacketLoss = null, Func<bool>? hasDecodedFrame = null)
         {
@@ -101,7 +101,7 @@ namespace LorveLor
                 int maxReorderPackets = GetMaxReorderPackets(hasDecodedFrame);
                 int maxReorderDelayMs = GetMaxReorderDelayMs(hasDecodedFrame);
                 // Copied, because the transport may reuse the packet's buffer.
-                _reorderBuffer[seq] = new BufferedRtpPacket(payload == packet.Payload ? (byte[])payload.Clone() : payload, packet.Header.MarkerBit == 1);
+                _reorderBuffer[seq] = new(payload == packet.Payload ? (byte[])payload.Clone() : payload);
 
                 string? flushReason = null;
                 int sequenceDistance = SequenceDistance(_nextSequence, seq);

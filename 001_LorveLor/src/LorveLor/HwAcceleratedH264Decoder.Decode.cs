@@ -6,16 +6,13 @@ namespace LorveLor;
 public sealed unsafe partial class HwAcceleratedH264Decoder
 {
     /// <summary>
-    /// Leading fields of FFmpeg's AVD3D11VADeviceContext (hwcontext_d3d11va.h), which FFmpeg.AutoGen
+    /// The leading field of FFmpeg's AVD3D11VADeviceContext (hwcontext_d3d11va.h), which FFmpeg.AutoGen
     /// does not bind. Only the device is set here; av_hwdevice_ctx_init fills in the rest.
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
     private struct D3D11VADeviceContext
     {
         public IntPtr Device;
-        public IntPtr DeviceContext;
-        public IntPtr VideoDevice;
-        public IntPtr VideoContext;
     }
 
     private static readonly int Eagain = ffmpeg.AVERROR(ffmpeg.EAGAIN);

@@ -279,6 +279,10 @@ namespace LorveLor
                         DebugConsoleController.SetInputDataChannelOpen(false);
                         Log("[InputDC] Input data channel closed");
                     };
+                    dc.onmessage += (ch, proto, data) =>
+                    {
+                        Log($"[InputDC] Received {data?.Length ?? 0} bytes");
+                    };
                     // The full router takes the channel's messages and the viewer's opening handshake.
                     OnRemoteDataChannel(dc);
                 }

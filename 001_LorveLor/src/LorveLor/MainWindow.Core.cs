@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
-using System.Diagnostics;
 using System.IO;
 using System.Net.WebSockets;
 using System.Runtime.InteropServices;
@@ -81,7 +80,7 @@ namespace LorveLor
         private static Brush Frozen(byte r, byte g, byte b)
         {
             // Frozen so the statics can be shared with windows on other threads.
-            var brush = new SolidColorBrush(Color.FromRgb(r, g, b));
+            var brush = new SolidColorBrush(EvsarixColor(r, g, b));
             brush.Freeze();
             return brush;
         }
@@ -260,26 +259,9 @@ namespace LorveLor
         private static readonly string LogPath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
             "EvsarixServer", "juppreceiver.log");
-        private static readonly object LogLock = new();
 
-        internal static void Log(string line)
-        {
-            string stamped = $"[{DateTime.Now:HH:mm:ss.fff}] {line}";
-            Debug.WriteLine(stamped);
-            try
-            {
-                // Called from decoder, network and UI threads alike.
-                lock (LogLock)
-                {
-                    Directory.CreateDirectory(Path.GetDirectoryName(LogPath)!);
-                    File.AppendAllText(LogPath, stamped + Environment.NewLine);
-                }
-            }
-            catch
-            {
-                // Logging must never take the viewer down (the folder may be read-only).
-            }
-        }
+        // One writer (and one lock) for the file, shared with the classes that log through FileLog.
+        internal static void Log(string line) => FileLog.Info(line);
 
         // ---- Win32 ----
         [DllImport("user32.dll")] private static extern IntPtr GetDC(IntPtr hWnd);

@@ -127,10 +127,7 @@ namespace LorveLor
         /// </summary>
         private static bool IsKeyEventVirtualKey(ushort vk)
         {
-            if (vk is 8 or 9 or 13 or 16 or 17 or 18 or 20 or 27 or
-                33 or 34 or 35 or 36 or 37 or 38 or 39 or 40 or 45 or 46 or
-                91 or 92 or (>= 112 and <= 123) or (>= 160 and <= 165))
-                return true;
+            if (D3D11VideoWindow.IsForwardedControlVirtualKey(vk)) return true;
             const int VkControl = 0x11, VkMenu = 0x12, VkLWin = 0x5B, VkRWin = 0x5C;
             foreach (int mod in new[] { VkControl, VkMenu, VkLWin, VkRWin })
                 if ((GetAsyncKeyState(mod) & 0x8000) != 0) return true;
@@ -275,9 +272,7 @@ namespace LorveLor
             int w = BinaryPrimitives.ReadUInt16BigEndian(data.AsSpan(7));
             int h = BinaryPrimitives.ReadUInt16BigEndian(data.AsSpan(9));
             IntPtr cursor = IntPtr.Zero;
-            // Sides outside 1..256 are dropped, as for drag images, so a bad message can't ask for
-            // a huge bitmap.
-            if (visible && w > 0 && h > 0 && w <= 256 && h <= 256 && data.Length >= 11 + w * h * 4)
+            if (visible && w > 0 && h > 0 && data.Length >= 11 + w * h * 4)
                 cursor = CreateCursorFromBgra(data, 11, w, h, hotX, hotY);
             Dispatcher.InvokeAsync(() =>
             {

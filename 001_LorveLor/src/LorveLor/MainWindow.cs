@@ -612,8 +612,6 @@ public partial class MainWindow
 
     private void UpdateTheatreButton()
     {
-        if (TheatreButton == null)
-            return;
         TheatreButton.Content = _theatreMode ? "🎬  Theatre: On" : "🎬  Theatre";
         TheatreButton.ToolTip = _theatreMode
             ? "Theatre mode is on: the picture waits for the sound so the two stay in sync. Click for the lowest delay."

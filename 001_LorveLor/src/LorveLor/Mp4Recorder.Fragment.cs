@@ -9,8 +9,6 @@ internal sealed partial class Mp4Recorder
     /// </summary>
     private void WriteFragment(int track, long baseTicks, List<(byte[] Data, uint Dur, uint Flags)> samples)
     {
-        if (samples.Count == 0)
-            return;
         uint sequence = ++_sequence;
 
         byte[] Moof(uint dataOffset) => Box("moof", M =>

@@ -10,7 +10,7 @@ namespace LorveLor;
 /// </summary>
 internal static class QoiCodec
 {
-    public const int HeaderSize = 14;
+    private const int HeaderSize = 14;
     private const uint Magic = 0x716F6966; // "qoif"
 
     private const int OpIndex = 0x00, OpDiff = 0x40, OpLuma = 0x80, OpRun = 0xC0;

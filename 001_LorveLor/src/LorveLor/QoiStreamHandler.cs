@@ -10,10 +10,6 @@ namespace LorveLor;
 /// </summary>
 internal sealed class QoiStreamHandler
 {
-    // A frame larger than 16K×16K is not a screen; the cap keeps a bad header from asking for
-    // gigabytes.
-    private const long MaxPixels = 16384L * 16384;
-
     private readonly Action<IntPtr, int, int> _onFrame;
     private readonly Action<string> _log;
     private readonly object _gate = new();
@@ -35,18 +31,13 @@ internal sealed class QoiStreamHandler
             return;
         }
         var (w, h) = size;
-        if ((long)w * h > MaxPixels)
-        {
-            LogFailure($"frame {w}x{h} is too large");
-            return;
-        }
         // Messages may arrive on several threads; one buffer serves them in turn.
         lock (_gate)
         {
-            int need = w * h * 4;
-            if (_bgra.Length < need) _bgra = new byte[need];
             try
             {
+                int need = w * h * 4;
+                if (_bgra.Length < need) _bgra = new byte[need];
                 QoiCodec.Decode(data, w, h, _bgra);
             }
             catch (Exception ex)
