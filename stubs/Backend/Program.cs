@@ -28,7 +28,8 @@
 //        connectionId + passcode (also written to rtdb connections/{id}/host)
 //   POST BASE/control/customer/end {code, reason}  reason: user | limit | timeout | reported | suspended
 //   POST BASE/control/customer/rate {code, rating 1–5, comment}
-// Test-only calls (nothing in the apps or the README makes them):
+// Test-only calls, mapped only when EVSARIX_BACKEND_TEST_CALLS=1, which only the test fixtures
+// (tests/*/StandIn.cs) set; otherwise they answer 404, so no plan or tier is made by hand:
 //   POST BASE/test/plan {email, kind?, seats?, sessionMaxMin?, reason?, trialEndsAt?, sessionsLeft?}
 //        sets the team's plan (kind other than "trial" = paid; a reason makes it inactive)
 //   POST BASE/test/cbi {connectionId, cbi?:{tier, enforce, remainingMs, locked, unattendedRemainingMs},
@@ -315,6 +316,7 @@ app.MapPost("/control/{**op}", async (string op, HttpRequest rq) =>
     }
 });
 
+if (Environment.GetEnvironmentVariable("EVSARIX_BACKEND_TEST_CALLS") == "1")
 app.MapPost("/test/{op}", async (string op, HttpRequest rq) =>
 {
     var b = await Body(rq);

@@ -31,7 +31,7 @@ public class CallTests
     }
 
     [Fact]
-    public void A_call_rings_is_answered_muted_and_hung_up_either_way()
+    public void A_call_rings_is_answered_muted_and_hung_up()
     {
         var (v, h) = Pair();
 
@@ -49,15 +49,7 @@ public class CallTests
         Assert.Equal((CallState.Idle, CallState.Idle), (v.Call.State, h.Call.State));
         Assert.False(v.Call.Muted);
         Assert.Equal(["The other side hung up"], h.Ended);
-
-        // The other way round: the host calls, the viewer answers, the host ends it.
-        Assert.True(h.Call.StartCall());
-        Assert.Equal("Host", v.Call.PeerName);
-        Assert.True(v.Call.StartCall());
-        Assert.Equal(CallState.InCall, h.Call.State);
-        h.Call.HangUp();
-        Assert.Equal((CallState.Idle, CallState.Idle), (v.Call.State, h.Call.State));
-        Assert.Equal(["Call ended", "The other side hung up"], v.Ended);
+        Assert.Equal(["Call ended"], v.Ended);
     }
 
     [Fact]

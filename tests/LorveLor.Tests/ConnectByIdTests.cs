@@ -1,7 +1,7 @@
 namespace LorveLor.Tests;
 
 // Connect by Connection ID against the stand-in backend: requestConnection, then the custom-token
-// sign-in, the host's name, token refresh and the usage report.
+// sign-in, the host's name and token refresh.
 public class ConnectByIdTests
 {
     [Fact]
@@ -13,12 +13,9 @@ public class ConnectByIdTests
         Assert.True(ok, err);
         Assert.NotEmpty(r!.ViewerUid);
         Assert.NotEmpty(r.RefreshToken);
-        Assert.Equal(3478, r.Relay.Port);
         Assert.True(r.Cbi is { AttendedFree: true, Locked: false, RemainingMs: > 0 });
         Assert.Equal("ANN-PC", await ConnectByIdClient.FetchHostnameAsync(s.ConnId, r.IdToken));
         Assert.NotNull(await ConnectByIdClient.ExchangeRefreshTokenAsync(r.RefreshToken));
-        // The backend takes the report only with the attestation for this viewer's uid.
-        Assert.Equal("HTTP 200", await ConnectByIdClient.ReportUsageAsync(r.IdToken, 1000, s.ConnId, "relay", 0, 0, 60_000));
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net.Http.Json;
+using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
 
 namespace LorveLor.Tests;
@@ -20,6 +21,7 @@ internal static class StandIn
         var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
         foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "Backend.dll"), "--urls", "http://127.0.0.1:0" }) psi.ArgumentList.Add(a);
         psi.Environment["EVSARIX_VIEWER_HMAC_KEY"] = HmacKey;
+        psi.Environment["EVSARIX_BACKEND_TEST_CALLS"] = "1";
         var p = Process.Start(psi)!;
         AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { p.Kill(); } catch { } };
         // Port 0: Kestrel picks a free port and names it in its start-up log.
@@ -70,5 +72,22 @@ internal static class StandIn
         using var resp = await Http.SendAsync(req);
         resp.EnsureSuccessStatusCode();
         return JsonNode.Parse(await resp.Content.ReadAsStringAsync());
+    }
+}
+
+/// <summary>
+/// The viewer keeps host pins and viewer_id.txt in the user's data folder; before any viewer class
+/// reads it, this run's is a temporary folder of its own, removed when the run ends.
+/// </summary>
+internal static class TestDataFolder
+{
+    [ModuleInitializer]
+    internal static void Use()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "lorvelor-tests-" + Guid.NewGuid().ToString("N")[..8]);
+        // GetFolderPath answers "" for a folder that doesn't exist yet.
+        Directory.CreateDirectory(dir);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(dir, true); } catch { } };
     }
 }

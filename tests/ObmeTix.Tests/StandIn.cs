@@ -37,6 +37,7 @@ public sealed class StandIn : IDisposable
         // Port 0: Kestrel picks a free port and names it in its start-up log.
         var psi = new ProcessStartInfo("dotnet", $"\"{Meta("BackendDll")}\" --urls http://127.0.0.1:0") { UseShellExecute = false, RedirectStandardOutput = true };
         psi.EnvironmentVariables["EVSARIX_BACKEND_LOG"] = Path.Combine(Temp, "backend.log");
+        psi.EnvironmentVariables["EVSARIX_BACKEND_TEST_CALLS"] = "1";
         _backend = Process.Start(psi)!;
         string? line;
         while ((line = _backend.StandardOutput.ReadLine()) != null && !line.Contains("Now listening on: ")) { }
