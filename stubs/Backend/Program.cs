@@ -17,8 +17,8 @@
 //        and to the outbox below
 //   POST BASE/supportTeamGet | supportCreate | supportStatus | supportEnd   {idToken, code?}
 //   POST BASE/requestConnection | reportUsage | issueSessionTicket           (the viewer's functions)
-//   GET|PUT|POST|PATCH|DELETE BASE/rtdb/{path}.json?auth=ID_TOKEN   the Realtime Database; a GET with
-//        Accept: text/event-stream streams put/patch events; {".sv":"timestamp"} becomes the server time
+//   GET|POST|DELETE BASE/rtdb/{path}.json?auth=ID_TOKEN   the Realtime Database; a GET with
+//        Accept: text/event-stream streams put events; {".sv":"timestamp"} becomes the server time
 //   GET  BASE/j/{link}?user=…&pc=…                 the customer opens the session link (a form without user)
 // Control calls, for a test or a person trying the apps:
 //   POST BASE/control/team {email, name?}          puts the account in a new team on a free trial (unpaid)
@@ -107,7 +107,7 @@ app.MapPost("/securetoken/v1/token", async (HttpRequest rq) =>
         if (string.IsNullOrEmpty(rt)) return FbErr("MISSING_REFRESH_TOKEN");
         if (!refresh.TryGetValue(rt, out var uid)) return FbErr("INVALID_REFRESH_TOKEN");
         var id = MintId(users[uid]);
-        return Results.Json(new { access_token = id, expires_in = "3600", token_type = "Bearer", refresh_token = rt, id_token = id, user_id = uid, project_id = "stand-in" });
+        return Results.Json(new { expires_in = "3600", refresh_token = rt, id_token = id, user_id = uid });
     }
 });
 
@@ -172,7 +172,7 @@ app.MapPost("/google/token", async (HttpRequest rq) =>
         var exp = Now() / 1000 + 3600;
         var id = Jwt(new JsonObject { ["iss"] = "https://accounts.google.com", ["aud"] = c.Client, ["sub"] = GoogleSub(c.Email), ["email"] = c.Email, ["email_verified"] = true, ["exp"] = exp });
         gTokens[id] = (c.Email, exp * 1000);
-        return Results.Json(new { access_token = Rand(24), expires_in = 3599, token_type = "Bearer", scope = "openid email", id_token = id });
+        return Results.Json(new { id_token = id });
     }
 });
 
@@ -357,13 +357,12 @@ app.Map("/rtdb/{**path}", async (HttpContext cx, string? path) =>
         return Results.Empty;
     }
     JsonNode? body = null;
-    if (rq.Method is "PUT" or "POST" or "PATCH")
+    if (rq.Method == "POST")
     {
         var text = await new StreamReader(rq.Body).ReadToEndAsync();
         try { body = JsonNode.Parse(text); }
         catch (System.Text.Json.JsonException) { return Results.Json(new { error = "Invalid data; couldn't parse JSON object, array, or value." }, statusCode: 400); }
-        // A PATCH's null children delete; elsewhere nulls are simply not stored.
-        if (rq.Method != "PATCH") body = Resolve(body, Now());
+        body = Resolve(body, Now());
     }
     lock (gate)
     {
@@ -371,21 +370,11 @@ app.Map("/rtdb/{**path}", async (HttpContext cx, string? path) =>
         {
             case "GET": return Json(Get(segs));
             case "DELETE": Write(segs, null); return Json(null);
-            case "PUT": if (!TicketOk(body, segs, uid)) break; Write(segs, body); return Json(body);
             case "POST":
                 if (!TicketOk(body, segs, uid)) break;
                 var key = PushKey();
                 Write([.. segs, key], body);
                 return Results.Json(new { name = key });
-            case "PATCH":
-                if (body is not JsonObject o) return Results.Json(new { error = "Invalid data; couldn't parse JSON object." }, statusCode: 400);
-                foreach (var k in o.Select(p => p.Key).ToList())
-                {
-                    o[k] = Resolve(o[k]?.DeepClone(), Now());
-                    db = Put(db, [.. segs, .. k.Split('/', StringSplitOptions.RemoveEmptyEntries)], 0, o[k]?.DeepClone());
-                }
-                Notify(segs, "patch", o);
-                return Json(o);
             default: return Results.StatusCode(405);
         }
         return Results.Json(new { error = "Permission denied" }, statusCode: 401);
@@ -401,7 +390,7 @@ async Task Stream(HttpContext cx, string[] segs)
     var l = (segs, Channel.CreateUnbounded<string>());
     cx.Response.ContentType = "text/event-stream";
     cx.Response.Headers.CacheControl = "no-cache";
-    lock (gate) { listeners.Add(l); Send(l, "put", "/", Get(segs)); }
+    lock (gate) { listeners.Add(l); Send(l, "/", Get(segs)); }
     try
     {
         while (!ct.IsCancellationRequested)
@@ -419,20 +408,20 @@ async Task Stream(HttpContext cx, string[] segs)
     finally { lock (gate) listeners.Remove(l); }
 }
 
-void Send((string[] Path, Channel<string> Ch) l, string ev, string rel, JsonNode? data)
-    => l.Ch.Writer.TryWrite($"event: {ev}\ndata: {new JsonObject { ["path"] = rel, ["data"] = data?.DeepClone() }.ToJsonString()}\n\n");
+void Send((string[] Path, Channel<string> Ch) l, string rel, JsonNode? data)
+    => l.Ch.Writer.TryWrite($"event: put\ndata: {new JsonObject { ["path"] = rel, ["data"] = data?.DeepClone() }.ToJsonString()}\n\n");
 
-void Write(string[] segs, JsonNode? v) { db = Put(db, segs, 0, v); Notify(segs, "put", null); }
+void Write(string[] segs, JsonNode? v) { db = Put(db, segs, 0, v); Notify(segs); }
 
 // A write at w reaches the listeners at or above it as an event at its relative path, and those
 // below it as a new snapshot of their own node.
-void Notify(string[] w, string ev, JsonNode? patch)
+void Notify(string[] w)
 {
     foreach (var l in listeners)
         if (w.Length >= l.Path.Length && w.Take(l.Path.Length).SequenceEqual(l.Path))
-            Send(l, ev, "/" + string.Join('/', w[l.Path.Length..]), ev == "patch" ? patch : Get(w));
+            Send(l, "/" + string.Join('/', w[l.Path.Length..]), Get(w));
         else if (l.Path.Take(w.Length).SequenceEqual(w))
-            Send(l, "put", "/", Get(l.Path));
+            Send(l, "/", Get(l.Path));
 }
 
 JsonNode? Get(string[] segs)
@@ -499,9 +488,7 @@ IResult SignInIdp(JsonObject b)
     if (u is null) { var uid = Rand(14); u = users[uid] = new() { Uid = uid, Email = g.Email }; }
     if (!u.Providers.Contains("google.com")) u.Providers.Insert(0, "google.com");
     u.Verified = true;   // Google vouches for the address
-    var r = Tokens(u);
-    r["providerId"] = "google.com"; r["federatedId"] = GoogleSub(g.Email); r["emailVerified"] = true; r["oauthIdToken"] = pb["id_token"].ToString();
-    return Results.Json(r);
+    return Results.Json(Tokens(u));
 }
 
 IResult SendOob(JsonObject b, string bas)
