@@ -74,13 +74,27 @@ namespace LorveLor
 
         // The WPF picture (GPU presenter or software bitmap) gets the pointer here; the D3D11 video
         // window reports its own. Buttons as the monitor windows send them: 0 left, 1 right.
-        private void VideoImage_MouseMove(object sender, MouseEventArgs e) => SendImagePointerMove(e.GetPosition(ActiveVideoImage));
+        private void VideoImage_MouseMove(object sender, MouseEventArgs e)
+        {
+            Point p = e.GetPosition(ActiveVideoImage);
+            bool outside = false;
+            if (_remoteLeftDown)
+            {
+                Point s = ActiveVideoImage.PointToScreen(p);
+                outside = IsOutsideViewerWindow((int)s.X, (int)s.Y);
+            }
+            // As on the video window: a drag-out in progress (or starting now) owns the pointer.
+            if (OnDragOutPointerMove(outside)) return;
+            SendImagePointerMove(p);
+        }
 
         private void VideoImage_MouseButton(object sender, MouseButtonEventArgs e)
         {
             if (e.ChangedButton is not (MouseButton.Left or MouseButton.Right)) return;
             bool down = e.ButtonState == MouseButtonState.Pressed;
             if (down) SendImagePointerMove(e.GetPosition(ActiveVideoImage));
+            if (e.ChangedButton == MouseButton.Left && down) OnDragOutLeftDown();
+            else if (e.ChangedButton == MouseButton.Left) OnDragOutLeftUp();
             SendInput(new byte[] { (byte)(down ? 4 : 10), (byte)(e.ChangedButton == MouseButton.Right ? 1 : 0), 0 });
             // Captured so the release still comes here when it happens off the picture.
             if (down) ((UIElement)sender).CaptureMouse();
