@@ -525,7 +525,7 @@ namespace LorveLor
             var p = _presenter;
             if (p == null || surfaceNativePtr == IntPtr.Zero) return;
             // Multi-window ON: draw only the main remote monitor; the extra monitors are
-            // their own windows.
+            // their own windows, each filled here with its slice of the same frame.
             if (_mainCrop is { } mc && _gpuLastW > 0 && _gpuLastH > 0)
             {
                 int w = _gpuLastW, h = _gpuLastH;
@@ -533,6 +533,7 @@ namespace LorveLor
                 int x0 = (int)Math.Round(mc.X * w), y0 = (int)Math.Round(mc.Y * h);
                 int w2 = Math.Max(1, (int)Math.Round(mc.W * w)), h2 = Math.Max(1, (int)Math.Round(mc.H * h));
                 p.CopyRegionToSurface(surfaceNativePtr, x0, y0, w2, h2);
+                foreach (var win in _monitorWindows) win.RenderGpuFrame(p, w, h);
             }
             else
             {

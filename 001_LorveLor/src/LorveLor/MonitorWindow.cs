@@ -1,8 +1,10 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using Microsoft.Wpf.Interop.DirectX;
 
 namespace LorveLor;
 
@@ -19,6 +21,7 @@ internal sealed class MonitorWindow : Window
     private readonly Image _image;
     private WriteableBitmap? _bmp;
     private byte[] _cropBuf = Array.Empty<byte>();
+    private D3D11Image? _gpuImage; // the surface the presenter copies this window's slice into
 
     public int MonitorIndex { get; }
     public Action<int, double, double, string, int>? OnMouseInput; // index, nx, ny, kind, buttonOrDelta
@@ -93,6 +96,22 @@ internal sealed class MonitorWindow : Window
             WriteBitmap(cw, ch);
         else
             _ = _image.Dispatcher.BeginInvoke(new Action(() => WriteBitmap(cw, ch)));
+    }
+
+    // GPU path: no CPU frame exists, so the presenter copies this window's slice of its shared
+    // fullW x fullH frame straight into the window's own surface.
+    public void RenderGpuFrame(D3D11VideoPresenter presenter, int fullW, int fullH)
+    {
+        int x = (int)Math.Round(_fx * fullW), y = (int)Math.Round(_fy * fullH);
+        int cw = Math.Max(1, (int)Math.Round(_fw * fullW)), ch = Math.Max(1, (int)Math.Round(_fh * fullH));
+        if (_gpuImage == null)
+        {
+            _gpuImage = new D3D11Image { WindowOwner = new WindowInteropHelper(this).EnsureHandle() };
+            _image.Source = _gpuImage;
+        }
+        _gpuImage.OnRender = (surface, _) => presenter.CopyRegionToSurface(surface, x, y, cw, ch);
+        _gpuImage.SetPixelSize(cw, ch);
+        _gpuImage.RequestRender();
     }
 
     private void RaiseMouse(MouseEventArgs e, string kind, int button = 0)
