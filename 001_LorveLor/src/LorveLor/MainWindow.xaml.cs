@@ -293,7 +293,7 @@ namespace LorveLor
                 RefreshConnectedStatus();
                 ScreenDisconnectedOverlay.Visibility = Visibility.Collapsed;
                 ReconnectSpinner.Visibility = Visibility.Collapsed;
-                CenterReconnectButton.Visibility = Visibility.Visible;  // connected now — ⟳ back for a new connection
+                CenterReconnectButton.Visibility = Visibility.Visible;  // shown with the overlay when it next comes up
                 // Mount the video window, then draw the same frame into it.
                 var vw = _d3d11VideoWindow;
                 if (vw != null)
