@@ -402,9 +402,10 @@ namespace LorveLor
             }
 
             // This reads the header byte at offset 4, which assumes a 4-byte start code at the
-            // front of each NAL. With a 3-byte start code or a buffer of 4 bytes or fewer, the
-            // type reads as 0 and the NAL is treated as neither VCL nor an access-unit starter.
-            int nalType = nalUnit.Length > 4 ? nalUnit[4] & 0x1F : 0;
+            // front of each NAL; an H.265 type is the 6 bits after the forbidden bit. With a
+            // 3-byte start code the type is misread; with a buffer of 4 bytes or fewer it reads as
+            // -1 and the NAL is treated as neither VCL nor an access-unit starter.
+            int nalType = nalUnit.Length <= 4 ? -1 : _useHevc ? (nalUnit[4] >> 1) & 0x3F : nalUnit[4] & 0x1F;
             if (!_useHevc)
             {
                 // The latest SPS and PPS are cloned rather than kept by reference, so that later
@@ -417,7 +418,8 @@ namespace LorveLor
 
         private void QueueH264NalForDecode(byte[] nalUnit, int nalType, bool isIdr)
         {
-            bool isVcl = nalType is >= 1 and <= 5;
+            // H.265 slices are types 0 to 31.
+            bool isVcl = _useHevc ? nalType is >= 0 and < 32 : nalType is >= 1 and <= 5;
             bool startsAccessUnit;
             if (isVcl)
             {
@@ -425,13 +427,17 @@ namespace LorveLor
                 // offset 4, and its top bit is the leading bit of the slice header. That bit is
                 // set only when first_mb_in_slice is 0, so a set bit marks the first slice of a
                 // new picture, and later slices of the same picture join the open access unit.
-                startsAccessUnit = nalUnit.Length > 5 && (nalUnit[5] & 0x80) != 0;
+                // H.265's header is two bytes, and the bit at offset 6 is
+                // first_slice_segment_in_pic_flag.
+                int at = _useHevc ? 6 : 5;
+                startsAccessUnit = nalUnit.Length > at && (nalUnit[at] & 0x80) != 0;
             }
             else
             {
                 // SEI (6), SPS (7), PPS (8) and access unit delimiter (9) can only come before the
-                // VCL NALs of a picture, so each of them also closes any picture already gathered.
-                startsAccessUnit = nalType is 6 or 7 or 8 or 9;
+                // VCL NALs of a picture, so each of them also closes any picture already gathered;
+                // in H.265 so do VPS (32), SPS (33), PPS (34), AUD (35) and prefix SEI (39).
+                startsAccessUnit = _useHevc ? nalType is 32 or 33 or 34 or 35 or 39 : nalType is 6 or 7 or 8 or 9;
             }
 
             byte[] completedAccessUnit = null;
