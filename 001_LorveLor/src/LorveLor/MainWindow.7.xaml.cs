@@ -469,10 +469,12 @@ public partial class MainWindow : System.Windows.Window
         return SendWsMessage(message);
     }
 
-    /// <summary>Key the host-trust pin is stored under: the room code when
-    /// known, else the host address (Connect-by-IP mode).</summary>
+    /// <summary>Key the host-trust pin is stored under: the connection ID in
+    /// Connect-by-ID mode, else the room code when known, else the host address
+    /// (Connect-by-IP mode).</summary>
     private string HostTrustKey =>
-        string.IsNullOrEmpty(_firebaseRoomCode) ? "host:" + _host : "room:" + _firebaseRoomCode;
+        _connectById ? "conn:" + _connId
+        : string.IsNullOrEmpty(_firebaseRoomCode) ? "host:" + _host : "room:" + _firebaseRoomCode;
 
     /// <summary>Surface the host-trust outcome on the overlay: warn when the
     /// PC's identity has changed or couldn't be proven.</summary>
