@@ -351,7 +351,9 @@ public partial class MainWindow
             string safeName = new string((_targetPcName ?? _hostName ?? "PC")
                 .Select(c => char.IsLetterOrDigit(c) || c == '-' ? c : '_').ToArray());
             string path = Path.Combine(RecordingFolder.Get(), $"EvsarixIt_{safeName}_{DateTime.Now:yyyyMMdd_HHmmss}.mp4");
-            _recorder = new Mp4Recorder(path, _useHevc, () => (_layoutSourceW, _layoutSourceH), line => Log(line), true, AudioPlayer.PlaybackGain);
+            // Only the D3D11 layout sets _layoutSourceW/H; with software rendering the frames
+            // PresentOnBitmap shows are the composite, _compW x _compH.
+            _recorder = new Mp4Recorder(path, _useHevc, () => _layoutSourceW > 0 ? (_layoutSourceW, _layoutSourceH) : (_compW, _compH), line => Log(line), true, AudioPlayer.PlaybackGain);
             _recordStartedAt = DateTime.UtcNow;
             // A keyframe is requested straight away, so the recording can begin without waiting
             // for the next natural one.
