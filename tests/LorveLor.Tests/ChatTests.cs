@@ -57,6 +57,10 @@ public class ChatTests
         Assert.Null(EvsarixChatProtocol.Decode(tooLong, out _));
         Assert.Null(EvsarixChatProtocol.Decode(new byte[65537], out _));
         Assert.Null(EvsarixChatProtocol.DecodeSessionEnd(Encoding.UTF8.GetBytes($"{{\"t\":\"session\",\"op\":\"end\",\"reason\":\"{new string('r', 4100)}\"}}")));
+
+        // A time past any date is taken as now, so showing it doesn't throw.
+        var farOff = EvsarixChatProtocol.Decode("{\"t\":\"msg\",\"text\":\"hi\",\"ts\":9000000000000000000}"u8.ToArray(), out _)!;
+        Assert.InRange(farOff.LocalTime, DateTime.Now.AddMinutes(-1), DateTime.Now.AddMinutes(1));
     }
 
     [Fact]

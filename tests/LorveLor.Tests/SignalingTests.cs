@@ -32,6 +32,20 @@ public class SignalingTests
         Assert.NotNull((string?)sent["ticket"]);
     }
 
+    [Fact]
+    public async Task An_old_client_disposed_after_its_replacement_started_leaves_the_new_token()
+    {
+        var a = await StandIn.SignUpAsync();
+        var old = new FirebaseSignaling(a.Uid, a.RefreshToken, "room1", "phone1");
+        await old.StartAsync();
+        await using var live = new FirebaseSignaling(a.Uid, a.RefreshToken, "room1", "phone1");
+        await live.StartAsync();
+
+        await old.DisposeAsync();
+
+        Assert.Equal(live.CurrentIdToken, FirebaseAuthState.Current?.IdToken);
+    }
+
     // Host → viewer: one message arrives once and is deleted; viewer → host: the message lands in
     // the outbox with the server's timestamp. Returns what landed.
     private static async Task<JsonObject> RoundTripAsync(FirebaseSignaling sig, string hostToken, string inbox, string outbox)

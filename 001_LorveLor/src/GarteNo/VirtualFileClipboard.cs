@@ -598,9 +598,9 @@ internal static class VirtualFileClipboard
 		}
 
 		/// <summary>
-		/// Skipping past the end stops at the end and returns S_FALSE.
+		/// Skipping past the end stops at the end and returns S_FALSE; landing exactly on it is S_OK.
 		/// </summary>
-		public int Skip(int celt) { _i = Math.Min(_formats.Length, _i + celt); return _i >= _formats.Length ? 1 : 0; }
+		public int Skip(int celt) { int left = _formats.Length - _i; _i = Math.Min(_formats.Length, _i + celt); return celt > left ? 1 : 0; }
 		public int Reset() { _i = 0; return 0; }
 
 		public void Clone(out IEnumFORMATETC newEnum) =>

@@ -182,14 +182,19 @@ internal sealed class AudioPlayer : IDisposable
         var copy = new byte[wire.Length];
         Buffer.BlockCopy(wire, 0, copy, 0, wire.Length);
         // 큐 포화 시 가장 오래된 항목을 버리고 최신 오디오를 넣음
-        if (!_decodeQueue.TryAdd(copy))
+        try
         {
-            // When the queue is full, the oldest frame is removed first so the newest audio still
-            // gets in; if another thread refills the slot in between, this second TryAdd can fail
-            // and the frame is dropped.
-            _decodeQueue.TryTake(out _);
-            _decodeQueue.TryAdd(copy);
+            if (!_decodeQueue.TryAdd(copy))
+            {
+                // When the queue is full, the oldest frame is removed first so the newest audio
+                // still gets in; if another thread refills the slot in between, this second TryAdd
+                // can fail and the frame is dropped.
+                _decodeQueue.TryTake(out _);
+                _decodeQueue.TryAdd(copy);
+            }
         }
+        // Dispose may complete and dispose the queue after the check above; the packet is dropped.
+        catch (InvalidOperationException) { }
     }
 
     // ================ 디코딩 스레드 ================
@@ -338,7 +343,8 @@ internal sealed class AudioPlayer : IDisposable
                 {
                     _output = NewOutput();
                     _output.PlaybackStopped += OnPlaybackStopped;
-                    _output.Init(_buffer);
+                    // The rebuilt output reads through the resampler as the first one did.
+                    _output.Init(_resampler != null ? new SampleToWaveProvider16(_resampler) : _buffer);
                     _buffer.ClearBuffer();
                     _started = false;
                     _rebuilding = false;

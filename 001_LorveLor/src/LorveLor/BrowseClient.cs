@@ -697,6 +697,8 @@ internal sealed class BrowseClient : IAsyncDisposable
                 while (IsOpen && !task.Cancelled && _dc!.bufferedAmount > 0)
                 { await Task.Delay(8); ReportUploadProgress(task, fi.Length, sent); }
                 if (task.Cancelled) { SendJson(new { type = "cancel_upload", requestId = task.CurFileId }); break; }
+                // A channel that closed mid-file leaves the remote copy cut short: it failed.
+                if (!IsOpen) { task.FailedFiles++; break; }
                 SendJson(new { type = "upload_end", requestId = task.CurFileId });
                 task.DoneFiles++; task.CompletedBytes += fi.Length;
                 RecordTransfer(fi.Length, task.Dir, true);

@@ -28,7 +28,7 @@ internal sealed class ChatWindow : System.Windows.Window
     private readonly System.Windows.Controls.TextBox _input = new();
     private readonly TextBlock _typing = new();
     private readonly DispatcherTimer _typingClear = new() { Interval = TimeSpan.FromSeconds(3) };
-    private int _lastTypingSent;
+    private long _lastTypingSent;
     public bool AllowClose { get; set; }
 
     public ChatWindow(ChatSession chat, string peerName)
@@ -74,10 +74,10 @@ internal sealed class ChatWindow : System.Windows.Window
         // throttled "typing…" to the other side
         _input.TextChanged += (_, _) =>
         {
-            var t = Environment.TickCount;
-            // TickCount is a signed int that wraps, but the subtraction wraps the same way, so the
-            // difference stays correct across rollover. At most one typing signal goes out per 2.5
-            // s, and none when the box has just been emptied.
+            // TickCount64, because the int TickCount turns negative after about 25 days of uptime
+            // and its difference from the starting 0 would then hold typing back. At most one
+            // typing signal goes out per 2.5 s, and none when the box has just been emptied.
+            var t = Environment.TickCount64;
             if (_input.Text.Length > 0 && t - _lastTypingSent > 2500)
             {
                 _lastTypingSent = t;

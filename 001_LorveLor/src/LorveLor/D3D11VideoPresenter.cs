@@ -251,6 +251,9 @@ public sealed partial class D3D11VideoPresenter : IDisposable
 
         _videoProcessor?.Dispose();
         _videoProcessor = null;
+        // The output view was made against the old enumerator; EnsureBgraTexture makes a new one.
+        _outputView?.Dispose();
+        _outputView = null;
         _vpEnumerator?.Dispose();
         _vpEnumerator = null;
 
@@ -314,8 +317,11 @@ public sealed partial class D3D11VideoPresenter : IDisposable
     private void EnsureBgraTexture(int width, int height)
     {
         // Reallocating on a size change gives a new native pointer, so consumers holding
-        // SharedBgraTextureNativePointer must re-read it after SurfaceResized.
-        if (_bgraTexture is not null && _bgraWidth == width && _bgraHeight == height) return;
+        // SharedBgraTextureNativePointer must re-read it after SurfaceResized. A texture that a CPU
+        // frame sized before any processor existed, or whose view went with a rebuilt processor,
+        // is remade with a view once there is an enumerator.
+        if (_bgraTexture is not null && _bgraWidth == width && _bgraHeight == height &&
+            (_outputView is not null || _vpEnumerator is null)) return;
 
         _outputView?.Dispose();
         _outputView = null;
@@ -347,8 +353,9 @@ public sealed partial class D3D11VideoPresenter : IDisposable
         };
 
         // The output view depends on the current enumerator, so EnsureProcessor must run before
-        // this in TryPresent.
-        _outputView = _videoDevice!.CreateVideoProcessorOutputView(_bgraTexture, _vpEnumerator!, outputDesc);
+        // this in TryPresent; the CPU path may come before any processor and gets no view.
+        if (_vpEnumerator is not null)
+            _outputView = _videoDevice!.CreateVideoProcessorOutputView(_bgraTexture, _vpEnumerator, outputDesc);
         Emit($"[D3D11] (re)allocated shared BGRA texture {width}x{height}");
 
         // Raised under _gate; a handler that throws is ignored so presentation continues.

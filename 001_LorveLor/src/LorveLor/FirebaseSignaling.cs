@@ -554,7 +554,7 @@ internal sealed class FirebaseSignaling : IAsyncDisposable
         // example, expires_in "3600" makes the token stale locally after 55 minutes. The value
         // arrives as a JSON string, hence the parse.
         _idTokenExpiry = DateTime.UtcNow.AddSeconds(expiresIn - 300);
-        FirebaseAuthState.SetIdToken(_uid, _idToken);
+        FirebaseAuthState.SetIdToken(_uid, _idToken, this);
         FileLog.Info("[FB] ID token refreshed");
     }
 
@@ -568,8 +568,9 @@ internal sealed class FirebaseSignaling : IAsyncDisposable
             catch { }
         }
         _cts?.Dispose();
-        // Shared auth state is cleared whenever any instance is disposed.
-        FirebaseAuthState.Clear();
+        // Shared auth state is cleared only while it is this instance's, so an old connection that
+        // finishes disposing after its replacement has started leaves the new token in place.
+        FirebaseAuthState.Clear(this);
         _http.Dispose();
         _sseHttp.Dispose();
     }

@@ -432,9 +432,7 @@ namespace LorveLor
 
         private void QueueAccessUnitNal(byte[] nal, bool markerBit)
         {
-            // _nalsEmitted was already incremented by the caller, so each NAL is counted twice in
-            // the statistics.
-            _nalsEmitted++;
+            // The caller counts the NAL in _nalsEmitted.
             _onCompleteNalUnit(nal);
         }
 

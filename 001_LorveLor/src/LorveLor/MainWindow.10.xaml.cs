@@ -118,6 +118,13 @@ public partial class MainWindow : Window
             _firebase = early != null && early.Targets(_firebaseUid, _firebaseRoomCode, _firebaseDeviceId)
                 ? early
                 : new FirebaseSignaling(_firebaseUid, _firebaseRefreshToken, _firebaseRoomCode, _firebaseDeviceId);
+            if (early != null && !ReferenceEquals(early, _firebase))
+            {
+                // An early client for another target is closed, and its subscribe doesn't count
+                // for this one.
+                _earlySubscribeTask = null;
+                await early.DisposeAsync();
+            }
             _firebase.MessageReceived += OnFirebaseMessage;
             await _firebase.StartAsync();
             NoticeIfHostOutdatedAsync(_firebase);

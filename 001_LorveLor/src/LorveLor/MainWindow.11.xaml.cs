@@ -186,6 +186,9 @@ namespace LorveLor
                         foreach (var sample in decoded)
                         {
                             producedFrames++;
+                            // Decoded for the reference frames, but not shown when the theatre
+                            // gate said to skip this frame.
+                            if (!shouldProcess) continue;
                             // The software path counts a frame as rendered once it is queued; the
                             // hardware CPU path does not update _lastRenderedMs here.
                             _frameCount++;
@@ -197,7 +200,9 @@ namespace LorveLor
                             var captured = new byte[sourceBuffer.Length];
                             Buffer.BlockCopy(sourceBuffer, 0, captured, 0, sourceBuffer.Length);
                             var renderChannel = _renderChannel;
-                            if (renderChannel == null) break;
+                            // Rendering has been torn down, so the decode loop ends as on the
+                            // hardware path.
+                            if (renderChannel == null) return;
                             await renderChannel.Writer.WriteAsync((captured, (int)sample.Width, (int)sample.Height), ct);
                         }
 

@@ -23,13 +23,19 @@ namespace LorveLor {
             {
                 while (!ct.IsCancellationRequested && _ws?.State == WebSocketState.Open)
                 {
-                    // A single ReceiveAsync fills at most 64 KiB and EndOfMessage is not checked,
-                    // so a larger message arrives split and the first part fails to parse, ending
-                    // the loop.
                     var result = await _ws.ReceiveAsync(new ArraySegment<byte>(buffer), ct);
                     if (result.MessageType == WebSocketMessageType.Close) break;
+                    // A message may come in several frames or outgrow the buffer (a long offer),
+                    // so its parts are gathered, growing the buffer, until EndOfMessage.
+                    int count = result.Count;
+                    while (!result.EndOfMessage)
+                    {
+                        if (count == buffer.Length) Array.Resize(ref buffer, buffer.Length * 2);
+                        result = await _ws.ReceiveAsync(new ArraySegment<byte>(buffer, count, buffer.Length - count), ct);
+                        count += result.Count;
+                    }
 
-                    var json = Encoding.UTF8.GetString(buffer, 0, result.Count);
+                    var json = Encoding.UTF8.GetString(buffer, 0, count);
                     using var doc = JsonDocument.Parse(json);
                     var root = doc.RootElement;
 

@@ -182,11 +182,12 @@ namespace LorveLor
                 return;
             }
 
-            // Both channels are recreated for each offer and have a single writer and a single
-            // reader. The render channel keeps at most 8 frames and drops the oldest one when
-            // full, so display stays current rather than falling behind.
+            // Both channels are recreated for each offer and have a single writer. The decode
+            // channel has two readers: the decode loop, and packet-loss recovery, which drains it
+            // on the receive thread. The render channel keeps at most 8 frames and drops the
+            // oldest one when full, so display stays current rather than falling behind.
             _decodeChannel = System.Threading.Channels.Channel.CreateUnbounded<(byte[] Nal, bool IsIdr, long TimestampMs)>(
-                new System.Threading.Channels.UnboundedChannelOptions { SingleWriter = true, SingleReader = true });
+                new System.Threading.Channels.UnboundedChannelOptions { SingleWriter = true, SingleReader = false });
             _renderChannel = System.Threading.Channels.Channel.CreateBounded<(byte[] Bgra, int W, int H)>(
                 new System.Threading.Channels.BoundedChannelOptions(8) { FullMode = System.Threading.Channels.BoundedChannelFullMode.DropOldest, SingleReader = true, SingleWriter = true });
 
@@ -197,14 +198,15 @@ namespace LorveLor
             {
                 Dispatcher.InvokeAsync(() => ApplyPeerConnectionState(handlerPc, state));
                 Log($"Connection state: {state}");
-                // The custom depacketizer is hooked only after the connection is up. Until then,
+                // The custom depacketizer is hooked only after the connection is up, and only when
+                // this offer made one (not for a VP8 host). Until then, and for a VP8 host always,
                 // frames arrive through OnVideoFrameReceived.
                 if (state == RTCPeerConnectionState.connected)
                 {
                     Log($"Viewer:Connection succeeded to {handlerPc?.RemoteEndPoint}");
 
                     StartRenderLoop();
-                    TryHookCustomDepacketizer();
+                    if (_useCustomH264Depacketizer) TryHookCustomDepacketizer();
                     MaybeRequestIntraRefresh();
                     WatchCaptureAdapter();
                 }
@@ -907,9 +909,9 @@ namespace LorveLor
         }
 
         /// <summary>
-        /// A run of 4 or more trailing zeros is cut first. Then, if the last byte n is between 1
+        /// A run of 4 or more trailing zeros is cut first. Then, if the last byte n is between 2
         /// and 16, is less than the remaining length, and the n-1 bytes before it are zero, n bytes
-        /// are removed. For example, …AB 00 00 03 loses 3 bytes and ends at AB. When nothing
+        /// are removed (a lone last byte of 1 has no zeros to tell padding from a slice's end). For example, …AB 00 00 03 loses 3 bytes and ends at AB. When nothing
         /// changes, or everything would be removed, the same array is returned.
         /// </summary>
         private static byte[] StripSuspectedRtpPadding(byte[] frame)
@@ -932,7 +934,7 @@ namespace LorveLor
             {
                 int lastIndex = length - 1;
                 int padCount = frame[lastIndex];
-                if (padCount > 0 && padCount <= 16 && padCount < length)
+                if (padCount > 1 && padCount <= 16 && padCount < length)
                 {
                     bool allZero = true;
                     for (int i = lastIndex - 1; i >= length - padCount; i--)

@@ -580,7 +580,9 @@ namespace LorveLor
 
                 if (!TryInitFFmpeg(out var ffmpegInitError))
                 {
-                    StatusText.Text = "Couldn’t start the video engine. See " + LogPath;
+                    // The connecting overlay gives way to the disconnected screen with its reconnect
+                    // button, so the user can try again.
+                    ShowReconnectButton("Couldn’t start the video engine. See " + LogPath);
                     Log("FFmpeg init failed: " + ffmpegInitError);
                     return;
                 }

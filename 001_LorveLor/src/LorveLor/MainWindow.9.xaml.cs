@@ -399,16 +399,16 @@ namespace LorveLor
 
         private async Task RunDragOutAsync(DragOutState st)
             {
-            // When clipboard transfer is locked, the drag is refused through CbiBlocks and no
-            // request is sent to the host.
-            if (_cbiLocked)
-                {
-                _ = Dispatcher.BeginInvoke((Func<bool>)(() => CbiBlocks("Dragging files off the PC")));
-                return;
-                }
-
             try
                 {
+                // When clipboard transfer is locked, the drag is refused through CbiBlocks and no
+                // request is sent to the host; the finally still resets the press and the drag.
+                if (_cbiLocked)
+                    {
+                    _ = Dispatcher.BeginInvoke((Func<bool>)(() => CbiBlocks("Dragging files off the PC")));
+                    return;
+                    }
+
                 string line =
                     JsonSerializer.Serialize(new { type = "dragout_begin", id = st.Id });
                 JsonElement? j;
@@ -460,7 +460,7 @@ namespace LorveLor
                 // the user is asked to drag again.
                 if (st.LocalReleased || !IsLocalLeftButtonDown())
                     {
-                    ShowFileClipStatus("Released before the files arrived — drag them out again", default(double?), false, null, null, IntraRefreshRequestCooldownMs);
+                    ShowFileClipStatus("Released before the files arrived — drag them out again", default(double?), false, null, null, 5000);
                     return;
                     }
 
@@ -502,7 +502,7 @@ namespace LorveLor
                         _localOffersByStage.Remove(stage);
                         }
 
-                    ShowFileClipStatus("Nothing here took the files", default(double?), false, null, null, IntraRefreshLossWindowMs);
+                    ShowFileClipStatus("Nothing here took the files", default(double?), false, null, null, 3000);
                     }
                 }
             catch (Exception ex)

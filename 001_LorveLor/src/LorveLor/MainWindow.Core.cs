@@ -29,10 +29,6 @@ namespace LorveLor
     public partial class MainWindow : Window
     {
         // ---- constants ----
-        // Loss recovery: 3 loss events inside a 3 s window ask for an intra refresh, at most once
-        // per 5 s (MaybeRequestIntraRefresh).
-        private const int IntraRefreshLossWindowMs = 3000;
-        private const int IntraRefreshRequestCooldownMs = 5000;
         // Losses counted before the host is asked to lower the bitrate (OnRtpPacketLoss).
         private const int PacketLossFallbackThreshold = 5;
         // Keyframe (0x19) requests: a short cooldown normally, a longer one while video RTP is idle;

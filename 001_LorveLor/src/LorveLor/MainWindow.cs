@@ -113,10 +113,10 @@ public partial class MainWindow
         {
             _fileClipCts = null;
             _fileClipActiveOffer = null;
-        }
-        lock (_fileClipTransferIds)
-        {
-            _fileClipTransferIds.Clear();
+            lock (_fileClipTransferIds)
+            {
+                _fileClipTransferIds.Clear();
+            }
         }
         // The caller owns the source. It is disposed here even when a newer operation has replaced
         // it in _fileClipCts.
@@ -431,7 +431,7 @@ public partial class MainWindow
             {
             }
             Log("[Record] Stopped before any video arrived — nothing saved");
-            ShowFileClipStatus("Recording stopped — no video was received", autoHideMs: IntraRefreshRequestCooldownMs);
+            ShowFileClipStatus("Recording stopped — no video was received", autoHideMs: 5000);
             return;
         }
         Log($"[Record] Saved {rec.Path} ({elapsed.TotalSeconds:0}s, {new FileInfo(rec.Path).Length} bytes){(why != null ? " — " + why : "")}");

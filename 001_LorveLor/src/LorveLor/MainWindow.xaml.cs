@@ -410,7 +410,7 @@ namespace LorveLor
                 var mm = _monitors[i];
                 var win = new MonitorWindow(mm.Index, mm.Name,
                     (mm.X - dminX) / (double)dw, (mm.Y - dminY) / (double)dh,
-                    mm.Width / (double)dw, mm.Height / (double)dh, Log);
+                    mm.Width / (double)dw, mm.Height / (double)dh, Log, dw / (double)dh);
                 // Clicks AND keys on a secondary window reach the remote exactly like
                 // the main window's do.
                 win.OnMouseInput = (idx, nx, ny, kind, data) => OnExtraMonitorMouse(idx, nx, ny, kind, data);

@@ -20,13 +20,14 @@ internal sealed class MonitorWindow : Window
     private readonly Action<string>? _log;
     private readonly Image _image;
     private WriteableBitmap? _bmp;
-    private byte[] _cropBuf = Array.Empty<byte>();
     private D3D11Image? _gpuImage; // the surface the presenter copies this window's slice into
 
     public int MonitorIndex { get; }
     public Action<int, double, double, string, int>? OnMouseInput; // index, nx, ny, kind, buttonOrDelta
 
-    public MonitorWindow(int monitorIndex, string name, double fx, double fy, double fw, double fh, Action<string>? log)
+    /// <param name="desktopAspect">Width over height of the whole remote desktop, which turns the
+    /// crop's fractions into the monitor's own shape.</param>
+    public MonitorWindow(int monitorIndex, string name, double fx, double fy, double fw, double fh, Action<string>? log, double desktopAspect)
     {
         MonitorIndex = monitorIndex;
         _fx = fx; _fy = fy; _fw = fw; _fh = fh;
@@ -38,14 +39,14 @@ internal sealed class MonitorWindow : Window
         Focusable = true;
         Activated += (_, _) => { try { Focus(); } catch { } };
 
-        // Window shape follows the crop's aspect ratio; 16:9 when the crop has none.
-        double ratio = _fh > 0 ? _fw / _fh : 16.0 / 9.0;
+        // Window shape follows the crop's aspect ratio in pixels; 16:9 when the crop has none.
+        double ratio = _fh > 0 ? _fw * desktopAspect / _fh : 16.0 / 9.0;
         // This guards against a negative width, which would otherwise give a negative height.
         if (ratio <= 0) ratio = 16.0 / 9.0;
         const double baseW = 960.0;
         Width = baseW;
-        // Example: a crop with equal width and height fractions gives a 960 by 960 window; very
-        // wide crops stop at 180 pixels tall.
+        // Example: one of two 1920x1080 monitors side by side (half of a 3840x1080 desktop) gives a
+        // 960 by 540 window; very wide crops stop at 180 pixels tall.
         Height = Math.Max(180, baseW / ratio);
 
         _image = new Image { Stretch = Stretch.Uniform };
@@ -84,18 +85,18 @@ internal sealed class MonitorWindow : Window
         if (x < 0 || y < 0 || cw <= 0 || ch <= 0) return;
 
         int need = cw * ch * 3;
-        // The buffer only grows and is reused across frames; the pixels are written to the bitmap
-        // later, possibly after another call has changed it.
-        if (_cropBuf.Length < need) _cropBuf = new byte[need];
+        // Each frame gets its own buffer: the pixels are written to the bitmap later on the UI
+        // thread, and a shared one could by then hold the next frame's crop.
+        var cropBuf = new byte[need];
         int fullStride = fullW * 3;
         int rowBytes = cw * 3;
         for (int r = 0; r < ch; r++)
-            Buffer.BlockCopy(fullFrame, (y + r) * fullStride + x * 3, _cropBuf, r * rowBytes, rowBytes);
+            Buffer.BlockCopy(fullFrame, (y + r) * fullStride + x * 3, cropBuf, r * rowBytes, rowBytes);
 
         if (_image.Dispatcher.CheckAccess())
-            WriteBitmap(cw, ch);
+            WriteBitmap(cropBuf, cw, ch);
         else
-            _ = _image.Dispatcher.BeginInvoke(new Action(() => WriteBitmap(cw, ch)));
+            _ = _image.Dispatcher.BeginInvoke(new Action(() => WriteBitmap(cropBuf, cw, ch)));
     }
 
     // GPU path: no CPU frame exists, so the presenter copies this window's slice of its shared
@@ -124,11 +125,10 @@ internal sealed class MonitorWindow : Window
         OnMouseInput?.Invoke(MonitorIndex, nx, ny, kind, button);
     }
 
-    private void WriteBitmap(int w, int h)
+    private void WriteBitmap(byte[] buf, int w, int h)
     {
         try
         {
-            var buf = _cropBuf;
             if (buf == null || buf.Length < w * h * 3) return;
             if (_bmp == null || _bmp.PixelWidth != w || _bmp.PixelHeight != h)
             {

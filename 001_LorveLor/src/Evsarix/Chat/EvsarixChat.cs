@@ -119,7 +119,10 @@ public static class EvsarixChatProtocol
                 Id = Str(root, "id") ?? Guid.NewGuid().ToString("N"),
                 Text = text,
                 Name = name,
-                Ts = root.TryGetProperty("ts", out var ts) && ts.TryGetInt64(out var t) ? t : DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+                // A time that no date can hold (LocalTime would throw) counts as missing.
+                Ts = root.TryGetProperty("ts", out var ts) && ts.TryGetInt64(out var t)
+                     && t >= DateTimeOffset.MinValue.ToUnixTimeMilliseconds() && t <= DateTimeOffset.MaxValue.ToUnixTimeMilliseconds()
+                    ? t : DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
                 Mine = false
             };
         }

@@ -26,14 +26,15 @@ public static class EvsarixAudioDevices
         var devices = new List<Device>();
         try
         {
-            var enumerator = new MMDeviceEnumerator();
+            // The enumerator and endpoints are released here, as this runs on every device refresh.
+            using var enumerator = new MMDeviceEnumerator();
             string? loaded = null;
             // Only the communications default is flagged; if it cannot be read, no device is
             // flagged.
-            try { loaded = enumerator.GetDefaultAudioEndpoint(flow, Role.Communications).ID; }
+            try { using var def = enumerator.GetDefaultAudioEndpoint(flow, Role.Communications); loaded = def.ID; }
             catch { }
             foreach (var d in enumerator.EnumerateAudioEndPoints(flow, DeviceState.Active))
-                devices.Add(new Device { Id = d.ID, Name = d.FriendlyName, IsDefault = d.ID == loaded });
+                using (d) devices.Add(new Device { Id = d.ID, Name = d.FriendlyName, IsDefault = d.ID == loaded });
         }
         catch { }
         return devices;

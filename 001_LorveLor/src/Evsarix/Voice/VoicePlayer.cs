@@ -134,7 +134,15 @@ public sealed class VoicePlayer : IDisposable
             Diagnostic?.Invoke($"[voice] speaker stopped unexpectedly ({e.Exception?.Message ?? "device gone"}) - reopening");
             ThreadPool.QueueUserWorkItem(_ => Reset(current));   // no-op when already rebuilt
         };
-        _out.Init(_buffer);
+        try { _out.Init(_buffer); }
+        catch
+        {
+            // An output that can't start (endpoint busy or just invalidated) is dropped with its
+            // buffer, so Submit skips this frame and the next one builds a fresh output.
+            StopOutput(_out);
+            Volatile.Write(ref _out, null);
+            _buffer = null;
+        }
     }
 
     private void OnDevicesChanged()
