@@ -336,6 +336,8 @@ internal sealed class MainForm : Form
             // The field is cleared only if no newer click has replaced it, so a late-finishing
             // older attempt cannot orphan the newer token source.
             if (ReferenceEquals(_googleCts, cts)) _googleCts = null;
+            // Its timer is released now that this attempt has ended; a newer click holds its own.
+            cts.Dispose();
             _google.Text = "Continue with Google";
         }
     }
@@ -483,7 +485,8 @@ internal sealed class MainForm : Form
             // The refresh token is handed over only when one exists; the passcode is always set.
             if (!string.IsNullOrEmpty(_auth.RefreshToken))
                 psi.EnvironmentVariables["EVSARIX_ACCOUNT_REFRESH_TOKEN"] = _auth.RefreshToken!;
-            Process.Start(psi);
+            // The viewer runs on its own; only our handle to it is released.
+            Process.Start(psi)?.Dispose();
             TrayLog.Info($"[viewer] launched for {id}");
         }
         catch (Exception ex)
