@@ -911,7 +911,8 @@ namespace LorveLor
         /// <summary>
         /// A run of 4 or more trailing zeros is cut first. Then, if the last byte n is between 2
         /// and 16, is less than the remaining length, and the n-1 bytes before it are zero, n bytes
-        /// are removed (a lone last byte of 1 has no zeros to tell padding from a slice's end). For example, …AB 00 00 03 loses 3 bytes and ends at AB. When nothing
+        /// are removed; a last byte of 1 has no zeros to tell padding from the end of a slice, so
+        /// it stays. For example, …AB 00 00 03 loses 3 bytes and ends at AB. When nothing
         /// changes, or everything would be removed, the same array is returned.
         /// </summary>
         private static byte[] StripSuspectedRtpPadding(byte[] frame)
