@@ -192,13 +192,13 @@ internal static class VirtualFileClipboard
 					throw new COMException("bad lindex", DV_E_LINDEX);
 
 				var it = _items[idx];
-				var now0 = Environment.TickCount64;
+				var now = Environment.TickCount64;
 				var last = Interlocked.Read(ref _lastPullTick);
 				// ContentsRequested fires on the first contents request, then again only after
 				// more than 5000 ms.
-				if (last == 0 || now0 - last > 5000)
+				if (last == 0 || now - last > 5000)
 				{
-					Interlocked.Exchange(ref _lastPullTick, now0);
+					Interlocked.Exchange(ref _lastPullTick, now);
 					// Handler exceptions are swallowed so they never surface as a failure of the
 					// shell's GetData.
 					try { ContentsRequested?.Invoke(_stageDir); } catch { }
@@ -463,7 +463,7 @@ internal static class VirtualFileClipboard
 			if (_pos >= _size || cb <= 0) return 0;
 			// Each call gets its own stall window, measured from when that call started.
 			var lastProgress = DateTime.UtcNow;
-			long since = -1;
+			long lastLength = -1;
 			while (true)
 			{
 				if (VirtualFileClipboard.IsAbortedSince(_stageDir, _openedTick))
@@ -489,10 +489,10 @@ internal static class VirtualFileClipboard
 						// the stream has ended. It waits for more data instead.
 						if (n > 0) return n;
 					}
-					// The stall clock restarts only when the file length changes. since starts at
+					// The stall clock restarts only when the file length changes. lastLength starts at
 					// -1, so the first length seen counts as progress. A file that never appears
 					// fails two minutes after the call began.
-					if (have != since) { since = have; lastProgress = DateTime.UtcNow; }
+					if (have != lastLength) { lastLength = have; lastProgress = DateTime.UtcNow; }
 				}
 
 				if (DateTime.UtcNow - lastProgress > StallTimeout)

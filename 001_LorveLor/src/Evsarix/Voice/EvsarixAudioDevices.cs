@@ -28,13 +28,13 @@ public static class EvsarixAudioDevices
         {
             // The enumerator and endpoints are released here, as this runs on every device refresh.
             using var enumerator = new MMDeviceEnumerator();
-            string? loaded = null;
+            string? defaultId = null;
             // Only the communications default is flagged; if it cannot be read, no device is
             // flagged.
-            try { using var def = enumerator.GetDefaultAudioEndpoint(flow, Role.Communications); loaded = def.ID; }
+            try { using var def = enumerator.GetDefaultAudioEndpoint(flow, Role.Communications); defaultId = def.ID; }
             catch { }
             foreach (var d in enumerator.EnumerateAudioEndPoints(flow, DeviceState.Active))
-                using (d) devices.Add(new Device { Id = d.ID, Name = d.FriendlyName, IsDefault = d.ID == loaded });
+                using (d) devices.Add(new Device { Id = d.ID, Name = d.FriendlyName, IsDefault = d.ID == defaultId });
         }
         catch { }
         return devices;
