@@ -46,7 +46,7 @@ namespace LorveLor
             DispatcherUnhandledException += OnDispatcherUnhandledException;
             TaskScheduler.UnobservedTaskException += OnUnobservedTaskException;
 
-            LogException($"=== LorveLor started {DateTime.Now:yyyy-MM-dd HH:mm:ss} ===");
+            Log($"=== LorveLor started {DateTime.Now:yyyy-MM-dd HH:mm:ss} ===");
 
             string activateEventName = ClaimTargetOrSignalExisting();
             if (activateEventName == DUPLICATE)
@@ -93,7 +93,7 @@ namespace LorveLor
             {
                 // e.g. UnauthorizedAccessException if the mutex is owned by another
                 // account — fall back to "open anyway" rather than blocking startup
-                LogException($"[SingleInstance] mutex create failed ({ex.Message}) — opening anyway");
+                Log($"[SingleInstance] mutex create failed ({ex.Message}) — opening anyway");
                 return null;
             }
 
@@ -117,9 +117,9 @@ namespace LorveLor
                         signal.Dispose();
                     }
                 }
-                catch (Exception ex) { LogException($"[SingleInstance] signal existing failed: {ex.Message}"); }
+                catch (Exception ex) { Log($"[SingleInstance] signal existing failed: {ex.Message}"); }
 
-                LogException($"[SingleInstance] receiver already open for target '{target}' — surfacing it, this launch exits");
+                Log($"[SingleInstance] receiver already open for target '{target}' — surfacing it, this launch exits");
                 try { _targetMutex?.Dispose(); } catch { }
                 // Nulling the field turns a later ReleaseTargetClaim into a no-op for the mutex,
                 // so this process never calls ReleaseMutex on a claim it does not own.
@@ -127,7 +127,7 @@ namespace LorveLor
                 return DUPLICATE;
             }
 
-            LogException($"[SingleInstance] first receiver for target '{target}'");
+            Log($"[SingleInstance] first receiver for target '{target}'");
             return activateEv;
         }
 
@@ -150,7 +150,7 @@ namespace LorveLor
             // catch keeps shutdown going, and Dispose closes the handle either way.
             try { m.ReleaseMutex(); } catch { }   // we own it — release before Dispose
             try { m.Dispose(); } catch { }
-            LogException("[SingleInstance] target claim released (window closing)");
+            Log("[SingleInstance] target claim released (window closing)");
         }
 
         /// <summary>
@@ -168,7 +168,7 @@ namespace LorveLor
                 _activateWait = ThreadPool.RegisterWaitForSingleObject(
                     _activateEvent, OnActivateSignaled, null, -1, false);
             }
-            catch (Exception ex) { LogException($"[SingleInstance] activate-wait setup failed: {ex.Message}"); }
+            catch (Exception ex) { Log($"[SingleInstance] activate-wait setup failed: {ex.Message}"); }
         }
 
         private void OnActivateSignaled(object state, bool timedOut)
@@ -192,7 +192,7 @@ namespace LorveLor
                     w.Focus();
                 });
             }
-            catch (Exception ex) { LogException($"[SingleInstance] surface window failed: {ex.Message}"); }
+            catch (Exception ex) { Log($"[SingleInstance] surface window failed: {ex.Message}"); }
         }
 
         /// <summary>
@@ -235,18 +235,18 @@ namespace LorveLor
                 string path = Path.Combine(AppContext.BaseDirectory, name + ".dll");
                 if (File.Exists(path))
                 {
-                    LogException($"[AssemblyResolve] Loading {name} from app dir");
+                    Log($"[AssemblyResolve] Loading {name} from app dir");
                     return Assembly.LoadFrom(path);
                 }
             }
-            catch (Exception ex) { LogException($"[AssemblyResolve] failed for {args.Name}: {ex.Message}"); }
+            catch (Exception ex) { Log($"[AssemblyResolve] failed for {args.Name}: {ex.Message}"); }
             return null;
         }
 
         private void OnUnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
             var ex = e.ExceptionObject as Exception;
-            LogException($"FATAL UNHANDLED EXCEPTION (IsTerminating={e.IsTerminating}):\n{ex}");
+            Log($"FATAL UNHANDLED EXCEPTION (IsTerminating={e.IsTerminating}):\n{ex}");
             // A dialog is shown only when the runtime is about to terminate; non-fatal reports are
             // just logged.
             if (e.IsTerminating)
@@ -260,7 +260,7 @@ namespace LorveLor
 
         private void OnDispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
         {
-            LogException($"DISPATCHER UNHANDLED EXCEPTION:\n{e.Exception}");
+            Log($"DISPATCHER UNHANDLED EXCEPTION:\n{e.Exception}");
             MessageBox.Show(
                 "An error occurred:\n\n" + e.Exception.Message + "\n\nPlease check the log at:\n" + LogPath,
                 "Error", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -270,12 +270,12 @@ namespace LorveLor
 
         private void OnUnobservedTaskException(object sender, UnobservedTaskExceptionEventArgs e)
         {
-            LogException($"UNOBSERVED TASK EXCEPTION:\n{e.Exception}");
+            Log($"UNOBSERVED TASK EXCEPTION:\n{e.Exception}");
             // Marking it observed stops the runtime escalating the unobserved task exception.
             e.SetObserved();
         }
 
-        private static void LogException(string message)
+        private static void Log(string message)
         {
             try
             {

@@ -32,9 +32,9 @@ internal sealed class AudioPlayer : IDisposable
     private const int PrerollBytes = 38400;        // 200 ms @48k/2ch/16bit
 
     private readonly object _gate = new();
-    private readonly OpusDecoder _decoder = new(48000, 2);   // 48k 스테레오(상태유지 디코더 1개, 디코드 스레드 전용)
-    private readonly short[] _pcm = new short[FrameSamples * 2];
-    private readonly byte[] _pcmBytes = new byte[FrameSamples * 2 * 2];
+    private readonly OpusDecoder _decoder = new(SampleRate, Channels);   // 48k 스테레오(상태유지 디코더 1개, 디코드 스레드 전용)
+    private readonly short[] _pcm = new short[FrameSamples * Channels];
+    private readonly byte[] _pcmBytes = new byte[FrameSamples * Channels * 2];
     private readonly Action<string> _log;
     private readonly float _gain = ResolveGain();
     // 재생 볼륨(0=무음..2) — 디코드 시 _gain*_volume 적용.
@@ -46,8 +46,7 @@ internal sealed class AudioPlayer : IDisposable
         {
             // The volume is clamped to 0..2. It multiplies _gain, so the effective gain can reach
             // twice the resolved gain.
-            var v = value < 0f ? 0f : (value > 2f ? 2f : value);
-            _volume = v;
+            _volume = value < 0f ? 0f : (value > 2f ? 2f : value);
         }
     }
     /// <summary>
@@ -157,14 +156,14 @@ internal sealed class AudioPlayer : IDisposable
 
     private void CheckPressure()
     {
-        int db;
+        int bufferedMs;
         lock (_gate)
         {
             if (_disposed || _buffer == null || !_started) return;
-            db = (int)_buffer.BufferedDuration.TotalMilliseconds;
+            bufferedMs = (int)_buffer.BufferedDuration.TotalMilliseconds;
         }
         // 임계(진입 110 / 해제 260, 비대칭 히스테리시스)
-        bool want = _pressured ? db < 260 : db < 110;
+        bool want = _pressured ? bufferedMs < 260 : bufferedMs < 110;
         // Exceptions from the handler are swallowed so that one failing subscriber cannot stop the
         // timer callback.
         if (want != _pressured) { _pressured = want; try { PressureChanged?.Invoke(want); } catch { } }
@@ -259,8 +258,8 @@ internal sealed class AudioPlayer : IDisposable
         {
             if (_disposed || _muted || _buffer == null || _output == null) return;
             if (_buffer.BufferedBytes + bytes > _buffer.BufferLength) _diagOverflow++;
-            int preDb = (int)_buffer.BufferedDuration.TotalMilliseconds;
-            if (_started && preDb == 0) _diagUnderrun++;
+            int bufferedMsBefore = (int)_buffer.BufferedDuration.TotalMilliseconds;
+            if (_started && bufferedMsBefore == 0) _diagUnderrun++;
             _buffer.AddSamples(_pcmBytes, 0, bytes);
 
             if (!_firstFrameLogged)
@@ -479,12 +478,12 @@ internal sealed class AdaptiveResampler : NAudio.Wave.ISampleProvider
 
         // ResamplePrepare: 출력 outFrames 에 필요한 입력 프레임 수와 입력 버퍼를 받음
         int inSamples = _resampler.ResamplePrepare(outFrames, ch, out float[] inBuf, out int inOffset) * ch;
-        int read = 0; int want = inSamples;
+        int read = 0;
         // The source can return fewer samples than asked, so reading loops until the request is
         // met or the source returns nothing.
-        while (read < want)
+        while (read < inSamples)
         {
-            int got = _src.Read(inBuf, inOffset + read, want - read);
+            int got = _src.Read(inBuf, inOffset + read, inSamples - read);
             if (got <= 0) break;
             read += got;
         }

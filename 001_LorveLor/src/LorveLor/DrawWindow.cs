@@ -202,12 +202,12 @@ internal sealed class DrawWindow : Window
                 case "arrow":
                     // Arrow and box need two points; with only the anchor, nothing is drawn yet.
                     if (s.Points.Count < 2) continue;
-                    _canvas.Children.Add(Arrow(QV(s.Points[0]), QV(s.Points[1]), brush, w));
+                    _canvas.Children.Add(Arrow(FromNorm(s.Points[0]), FromNorm(s.Points[1]), brush, w));
                     break;
                 case "rect":
                 {
                     if (s.Points.Count < 2) continue;
-                    var a = QV(s.Points[0]); var b = QV(s.Points[1]);
+                    var a = FromNorm(s.Points[0]); var b = FromNorm(s.Points[1]);
                     var r = new Rect(a, b);
                     var rect = new Rectangle
                     {
@@ -222,9 +222,9 @@ internal sealed class DrawWindow : Window
                     var pl = new Polyline { Stroke = brush, StrokeThickness = w,
                         StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round,
                         StrokeLineJoin = PenLineJoin.Round };
-                    foreach (var p in s.Points) pl.Points.Add(QV(p));
+                    foreach (var p in s.Points) pl.Points.Add(FromNorm(p));
                     // Drawing a single point twice lets the round caps draw a dot.
-                    if (s.Points.Count == 1) pl.Points.Add(QV(s.Points[0])); // a tap draws a dot
+                    if (s.Points.Count == 1) pl.Points.Add(FromNorm(s.Points[0])); // a tap draws a dot
                     _canvas.Children.Add(pl);
                     break;
             }
@@ -254,7 +254,7 @@ internal sealed class DrawWindow : Window
 
         // A 10-hex-character id per stroke; every later Add/End for this stroke refers to it.
         _strokeId = Guid.NewGuid().ToString("N")[..10];
-        var payload = EvsarixDrawProtocol.Begin(_strokeId, _tool, _color, Width0, _fade, n.X, n.Y);
+        var payload = EvsarixDrawProtocol.Begin(_strokeId, _tool, _color, StrokeWidth, _fade, n.X, n.Y);
         _send(payload);
         // The decoded local copy goes through the same model path as remote ops, so what is drawn
         // here matches what was sent.
@@ -350,7 +350,7 @@ internal sealed class DrawWindow : Window
         if (_model.Apply(new DrawOp { Op = "clear" })) _dirty = true;
     }
 
-    private float Width0 => _tool switch { "hl" => 18f, "arrow" => 5f, "rect" => 4f, _ => 4f };
+    private float StrokeWidth => _tool switch { "hl" => 18f, "arrow" => 5f, "rect" => 4f, _ => 4f };
 
     // --- palette ---
     private Border BuildPalette()
@@ -405,7 +405,7 @@ internal sealed class DrawWindow : Window
         row.Children.Add(Sep());
         row.Children.Add(Act("Done", "Stop drawing (Esc) — your marks stay until cleared", () => SetDrawMode(false)));
 
-        var bar = new Border
+        return new Border
         {
             Child = row,
             Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(235, 0x20, 0x21, 0x24)),
@@ -416,7 +416,6 @@ internal sealed class DrawWindow : Window
             Visibility = Visibility.Collapsed,
             Cursor = System.Windows.Input.Cursors.Arrow,
         };
-        return bar;
     }
 
     /// <summary>
@@ -477,7 +476,7 @@ internal sealed class DrawWindow : Window
         // WS_EX_TOOLWINDOW is always set, keeping the overlay out of Alt+Tab; WS_EX_NOACTIVATE is
         // added only while click-through is on, so a pass-through overlay never steals activation
         // from the host.
-        ex |= WS_EX_TOOLWINDOW | WS_EX_NOACTIVATE_WHEN_IDLE(on);
+        ex |= WS_EX_TOOLWINDOW | NoActivateIf(on);
         // WS_EX_TRANSPARENT is what makes Windows route clicks to whatever lies beneath; the
         // near-transparent background alone only changes WPF hit-testing inside this window.
         ex = on ? ex | WS_EX_TRANSPARENT : ex & ~WS_EX_TRANSPARENT;
@@ -486,8 +485,8 @@ internal sealed class DrawWindow : Window
         if (!on) ex &= ~WS_EX_NOACTIVATE; // marks are hit-testable — may take pointer focus
         SetWindowLong(h, GWL_EXSTYLE, ex);
     }
-    private static int WS_EX_NOACTIVATE_WHEN_IDLE(bool on) => on ? WS_EX_NOACTIVATE : 0;
-    private Point QV((float X, float Y) p) => new(_img.X + p.X * _img.Width, _img.Y + p.Y * _img.Height);
+    private static int NoActivateIf(bool on) => on ? WS_EX_NOACTIVATE : 0;
+    private Point FromNorm((float X, float Y) p) => new(_img.X + p.X * _img.Width, _img.Y + p.Y * _img.Height);
 
     private static System.Windows.UIElement Arrow(Point a, Point b, System.Windows.Media.Brush brush, double w)
     {

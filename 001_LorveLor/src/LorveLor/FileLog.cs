@@ -4,7 +4,7 @@ namespace LorveLor;
 
 /// <summary>
 /// Log lines from classes that have no window to log through. They go to the same file as the
-/// app's own log (App.LogException), which is where error messages point the user.
+/// app's own log (App.Log), which is where error messages point the user.
 /// </summary>
 internal static class FileLog
 {

@@ -202,8 +202,8 @@ internal sealed class MfAacEncoder : IAacEncoder
                 Marshal.Copy(ptr, full, 0, (int)blobSize);
             }
             finally { Marshal.FreeHGlobal(ptr); }
-            // Windows emits the HEAAC userdata (MP4ES HAAC box, 12 bytes) followed by the real
-            // AudioSpecificConfig; HAAC has no channel config and decoders shadow-parse it wrong.
+            // Windows emits the 12 HEAACWAVEINFO bytes that follow wfx, then the real
+            // AudioSpecificConfig; those bytes hold no channel config and decoders parse them wrong.
             if (full.Length <= 12) throw new InvalidOperationException("no AudioSpecificConfig");
             // Example: a 14-byte blob leaves a 2-byte AudioSpecificConfig after dropping the first
             // 12 bytes.

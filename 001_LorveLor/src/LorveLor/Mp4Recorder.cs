@@ -8,7 +8,7 @@ using Concentus.Structs;
 namespace LorveLor;
 
 /// <summary>
-/// Records the receiver's live H.264/H.265 stream to a fragmented MP4 file (G55).
+/// Records the receiver's live H.264/H.265 stream to a fragmented MP4 file.
 /// Each access unit is muxed as it is handed over, and fragments are flushed
 /// every ~1 s.
 /// Codec extradata comes from the NALs in the stream itself: an IDR that carries
@@ -29,7 +29,7 @@ internal sealed partial class Mp4Recorder : IAsyncDisposable
     private readonly Func<(int W, int H)> _frameSize;
     private readonly Action<string> _log;
 
-    // G56 audio track: decoded Opus frames re-encoded to AAC-LC for
+    // Audio track: decoded Opus frames re-encoded to AAC-LC for
     // playback compatibility.
     private readonly bool _withAudio;
     private const int AudioRate = 48000, AudioChannels = 2, OpusPreSkip = 312;
@@ -246,7 +246,7 @@ internal sealed partial class Mp4Recorder : IAsyncDisposable
             FlushAudio();
     }
 
-    private readonly List<(byte[] O, uint D)> _audioPending = [];
+    private readonly List<(byte[] Data, uint Dur)> _audioPending = [];
     private long _audioNext = -1;
     private readonly short[] _pcm = new short[5760 * AudioChannels];
     private readonly List<byte[]> _aacOut = [];
@@ -310,7 +310,7 @@ internal sealed partial class Mp4Recorder : IAsyncDisposable
         if (_audioPending.Count == 0)
             return;
         WriteFragment(2, _audioFragBase,
-                      _audioPending.ConvertAll(s => (s.O, s.D, 0x02000000u)));
+                      _audioPending.ConvertAll(s => (s.Data, s.Dur, 0x02000000u)));
         _audioPending.Clear();
     }
 
@@ -562,10 +562,10 @@ internal sealed partial class Mp4Recorder : IAsyncDisposable
     private byte[] HvcC()
     {
         var b = new BoxBuilder();
-        var ph = Unescape(_sps!);
+        var rbsp = Unescape(_sps!);
         // The 12 profile-tier-level bytes follow the 2-byte NAL header and one byte in the SPS
         // RBSP. Emulation-prevention bytes must be removed first, or the offsets shift.
-        var ptl = ph.Length >= 15 ? ph[3..15] : new byte[12];
+        var ptl = rbsp.Length >= 15 ? rbsp[3..15] : new byte[12];
         b.U8(1);
         b.Raw(ptl[0..1]);  // general_profile_space/tier, profile_idc
         b.Raw(ptl[1..5]);  // profile_compatibility_flags
