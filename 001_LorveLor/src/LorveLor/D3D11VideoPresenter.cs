@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
-using BoxMath = global::Vortice.Mathematics.Box;
+using Vortice.Mathematics;
 
 namespace LorveLor;
 
@@ -234,8 +234,7 @@ public sealed partial class D3D11VideoPresenter : IDisposable
         bool supported = false;
         try
         {
-            // D3D11_VIDEO_PROCESSOR_FEATURE_CAPS_ALPHA_STREAM.
-            supported = ((int)_vpEnumerator!.VideoProcessorCaps.FeatureCaps & (1 << 7)) != 0;
+            supported = (_vpEnumerator!.VideoProcessorCaps.FeatureCaps & VideoProcessorFeatureCaps.AlphaStream) != 0;
         }
         catch { }
         _streamAlphaSupported = supported;
@@ -300,8 +299,7 @@ public sealed partial class D3D11VideoPresenter : IDisposable
             // enabled when the driver offers it.
             if (range.Multiplier != 0)
             {
-                var level = range.Maximum;
-                _videoContext!.VideoProcessorSetStreamFilter(_videoProcessor, 0, VideoProcessorFilter.EdgeEnhancement, true, level);
+                _videoContext!.VideoProcessorSetStreamFilter(_videoProcessor, 0, VideoProcessorFilter.EdgeEnhancement, true, range.Maximum);
             }
             _videoContext!.VideoProcessorSetStreamFilter(_videoProcessor, 0, VideoProcessorFilter.NoiseReduction, false, 0);
         }
@@ -645,7 +643,7 @@ public sealed partial class D3D11VideoPresenter : IDisposable
 
                 // The box is copied to the destination's top-left corner, so the destination must
                 // be at least regionWidth by regionHeight.
-                var box = new BoxMath(left, top, 0, left + regionWidth, top + regionHeight, 1);
+                var box = new Box(left, top, 0, left + regionWidth, top + regionHeight, 1);
                 _context.CopySubresourceRegion(
                     regionDest, 0,
                     0, 0, 0,

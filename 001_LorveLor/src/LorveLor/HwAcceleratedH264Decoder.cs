@@ -73,7 +73,7 @@ public sealed unsafe partial class HwAcceleratedH264Decoder : IDisposable
     public string DecoderName { get; private set; } = "sw";
 
     /// <summary>True if using any hardware-accelerated decode path</summary>
-    public bool IsHardwareAccelerated => _hwDeviceCtx != (AVBufferRef*)0;
+    public bool IsHardwareAccelerated => _hwDeviceCtx != null;
     public bool IsSharedD3D11 { get; private set; }
 
     /// <summary>True if the named FFmpeg decoder offers a D3D11 hardware device configuration.</summary>
@@ -192,7 +192,7 @@ public sealed unsafe partial class HwAcceleratedH264Decoder : IDisposable
     /// </summary>
     public void Flush()
     {
-        if (_disposed || _ctx == (AVCodecContext*)0) return;
+        if (_disposed || _ctx == null) return;
         // A frame still referenced for GPU output is released before flushing so the codec can
         // reuse its surface.
         if (_gpuFrameHeld) { ffmpeg.av_frame_unref(_frame); _gpuFrameHeld = false; }
