@@ -75,7 +75,7 @@ internal sealed class BrowseClient : IAsyncDisposable
     // TransferStarted(id, title, isUpload)
     public event Action<string, string, bool>? TransferStarted;
     public event Action<string, int>? TransferProgress;
-    // (id, speedMbps, etaSec<0 unknown) — feeds the old progress panel's speed/ETA
+    // (id, speedMbps, bytes remaining, <0 unknown) — feeds the old progress panel's speed/ETA
     public event Action<string, double, long>? TransferStats;
     public event Action<string, string>? TransferDetail;
     public event Action<string, bool, string>? TransferEnded;
@@ -168,7 +168,7 @@ internal sealed class BrowseClient : IAsyncDisposable
         catch (Exception ex) { _log("[Browse] HandleSignal error: " + ex.Message); }
     }
 
-    /// <summary>PC human-channel transfer coordinator closed the Browse peer while the phone still had a Drive/FileBrowser window (issue 181).</summary>
+    /// <summary>PC human-channel transfer coordinator closed the Browse peer while the phone still had a Drive/FileBrowser window.</summary>
     public void HandleDisconnected(string reason)
     {
         _log($"[Browse] browse_disconnected: {reason}");
@@ -201,7 +201,7 @@ internal sealed class BrowseClient : IAsyncDisposable
                 dc.onclose   += () => { _log("[Browse] AUDIO DC closed"); AudioClosed?.Invoke(); };
                 dc.onmessage += (_, _, data) =>
                 {
-                    Interlocked.Add(ref _bytesRx, data?.Length ?? 0);  // issue #152
+                    Interlocked.Add(ref _bytesRx, data?.Length ?? 0);
                     AudioFrame?.Invoke(data!);
                 };
                 if (dc.readyState == RTCDataChannelState.open) AudioOpen?.Invoke();
@@ -304,7 +304,7 @@ internal sealed class BrowseClient : IAsyncDisposable
     }
 
     /// <summary>
-    /// Append RFC 5245 candidate lines to an SDP answer (C# 2.6.6 pattern).
+    /// Append RFC 5245 candidate lines to an SDP answer.
     /// Accepts bare candidate strings or "a=candidate:"-prefixed ones.
     /// </summary>
     private static string EmbedCandidates(string sdp, List<string> candidates)
@@ -339,7 +339,7 @@ internal sealed class BrowseClient : IAsyncDisposable
 
     /// <summary>
     /// TURN + WebRTC DTLS+SCTP cap the message size — large payloads
-    /// blow “max message size” / SSL.  Tunable for tether-profile (6d) tests.
+    /// blow “max message size” / SSL.  Tunable for tether-profile tests.
     /// </summary>
     private static int BrowseChunkSize()
     {
@@ -461,7 +461,7 @@ internal sealed class BrowseClient : IAsyncDisposable
             task.CurStream = new FileStream(dest, FileMode.Create, FileAccess.Write,
                                             FileShare.Read, 64 * 1024);
             task.CurReceived = 0;
-            // Issue #168 — first flow-control ack at 1 MiB.
+            // First flow-control ack at 1 MiB.
             task.NextAckBytes = AckIntervalBytes;
         }
         catch (Exception ex)
@@ -472,7 +472,7 @@ internal sealed class BrowseClient : IAsyncDisposable
     }
 
     /// <summary>
-    /// Issue #168 — emit aggregate bits/s about 3×/s from cumulative byte counters (no extra acks).
+    /// Emit aggregate bits/s about 3×/s from cumulative byte counters (no extra acks).
     /// <paramref name="transferred"/> is total payload bytes moved in this batch/task.
     /// </summary>
     private void ReportStats(BatchTask task, long transferred)
@@ -486,8 +486,8 @@ internal sealed class BrowseClient : IAsyncDisposable
             ? transferred * 8.0 / (elapsedMs / 1000.0) / 1_000_000.0
             : 0;
         if (mbps < 0) mbps = 0;
-        long etaSec = task.TotalBytes > 0 ? Math.Max(0, task.TotalBytes - transferred) : -1;
-        TransferStats?.Invoke(task.Id, mbps, etaSec);
+        long remaining = task.TotalBytes > 0 ? Math.Max(0, task.TotalBytes - transferred) : -1;
+        TransferStats?.Invoke(task.Id, mbps, remaining);
     }
 
     private void HandleDownloadChunk(byte[] data)
@@ -498,7 +498,7 @@ internal sealed class BrowseClient : IAsyncDisposable
         {
             task.CurStream.Write(data, 0, data.Length);
             task.CurReceived += data.Length;
-            // Issue #168 — ack every 1 MiB.
+            // Ack every 1 MiB.
             if (task.CurReceived >= task.NextAckBytes)
             {
                 task.NextAckBytes = task.CurReceived + AckIntervalBytes;
@@ -569,7 +569,7 @@ internal sealed class BrowseClient : IAsyncDisposable
                           bool overwrite, long totalBytes = 0, bool createDir = false)
     {
         if (localPaths.Count == 0) return null;
-        if (LanMode) return LanUpload(localPaths, remoteDir, totalBytes);   // issue #06: macOS HTTP fast path
+        if (LanMode) return LanUpload(localPaths, remoteDir, totalBytes);   // macOS HTTP fast path
         if (!IsOpen) { Status?.Invoke("Not connected."); return null; }
         var task = new BatchTask
         {
@@ -585,10 +585,10 @@ internal sealed class BrowseClient : IAsyncDisposable
         return task.Id;
     }
 
-    // MARK: Remote file operations (folders / rename / delete, upstream #154)
+    // MARK: Remote file operations (folders / rename / delete)
 
     /// <summary>Port of Android DataChannelClient.makeDir — create a folder under the
-    /// PC drive. Issue #06: the macOS LAN fast path runs the same ops over the
+    /// PC drive. The macOS LAN fast path runs the same ops over the
     /// HTTP API instead of the DataChannel.</summary>
     public void MakeDir(string remotePath)
     {
@@ -613,7 +613,7 @@ internal sealed class BrowseClient : IAsyncDisposable
         paths.Count == 1 ? Path.GetFileName(paths[0]) : $"{paths.Count} files";
 
     /// <summary>Cancel every queued (not yet started) upload and the in-flight one — on
-    /// the PC reporting its send queue is full (issue #06). The per-file loop also
+    /// the PC reporting its send queue is full. The per-file loop also
     /// checks <see cref="IsOpen"/>, so the PC's 15 s keepalive idle-close cancels too.</summary>
     private void CancelAllUploads()
     {
@@ -716,7 +716,7 @@ internal sealed class BrowseClient : IAsyncDisposable
     }
 
     /// <summary>
-    /// Issue #168 — one file's upload progress, measured against what has actually CROSSED
+    /// One file's upload progress, measured against what has actually CROSSED
     /// the wire (the file position minus the send backlog the DC still holds) rather than
     /// what we've produced. The old reading compressed the whole TURN-queued tail of a
     /// file into its last stretch of the bar — "fast until 90%, then very slow".
@@ -850,7 +850,7 @@ internal sealed class BrowseClient : IAsyncDisposable
                     _log("[Browse] upload_error: " + (root.TryGetProperty("message", out var ue) ? ue.GetString() : ""));
                     break;
                 // PC send queue full — abandon the rest of this upload batch promptly
-                // instead of riding out its own queue drain time (issue #06).
+                // instead of riding out its own queue drain time.
                 case "upload_cancelled":
                     _log("[Browse] Uploads cancelled on the PC");
                     CancelAllUploads();
@@ -947,7 +947,7 @@ internal sealed class BrowseClient : IAsyncDisposable
         catch (Exception ex) { _log("[Browse] auth send failed: " + ex.Message); }
     }
 
-    /// <summary>Premium-streaming yield (upstream #241): tell the host whether this
+    /// <summary>Premium-streaming yield: tell the host whether this
     /// viewer's stream is degraded, so its own uploads back off. No-op off the
     /// channel; old hosts ignore the envelope.</summary>
     public void SendLivePressure(bool busy)
@@ -991,7 +991,7 @@ internal sealed class BrowseClient : IAsyncDisposable
         try { await _fb.SendToPcAsync(new { type = "browse_unsubscribe" }); } catch { }
     }
 
-    // MARK: - macOS LAN fast path (issue #06): REST over mTLS, no DataChannel
+    // MARK: - macOS LAN fast path: REST over mTLS, no DataChannel
 
     /// <summary>True when this client rides the macOS LAN REST fast path
     /// instead of a WebRTC browse peer.</summary>
@@ -1218,7 +1218,7 @@ internal sealed class BrowseClient : IAsyncDisposable
         return written;
     }
 
-    /// <summary>Adopted macOS fast path (upstream #06): POST /files/upload?path=
+    /// <summary>Adopted macOS fast path: POST /files/upload?path=
     /// streams the raw file straight to the destination.</summary>
     private async Task<long> LanUploadOneAsync(string localPath, string remoteDir, long movedBefore, Action<long>? report, CancellationToken ct)
     {

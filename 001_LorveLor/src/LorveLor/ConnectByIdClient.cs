@@ -136,9 +136,9 @@ internal static class ConnectByIdClient
             // Exchange custom token for the viewer's own Firebase Auth session.
             // EVSARIX_AUTH_BASE, as in ObmeTix, points sign-in at a server on this machine that
             // serves /identitytoolkit.
-            var idt = Environment.GetEnvironmentVariable("EVSARIX_AUTH_BASE") is { Length: > 0 } ab
+            var identityToolkit = Environment.GetEnvironmentVariable("EVSARIX_AUTH_BASE") is { Length: > 0 } ab
                 ? ab.TrimEnd('/') + "/identitytoolkit" : "https://identitytoolkit.googleapis.com";
-            var signInUrl = $"{idt}/v1/accounts:signInWithCustomToken?key={FirebaseSecrets.ApiKey}";
+            var signInUrl = $"{identityToolkit}/v1/accounts:signInWithCustomToken?key={FirebaseSecrets.ApiKey}";
             using var signInReq = new StringContent(JsonSerializer.Serialize(new { token = token, returnSecureToken = true }),
                                                     Encoding.UTF8, "application/json");
             using var signInResp = await Http.PostAsync(signInUrl, signInReq);
@@ -147,9 +147,9 @@ internal static class ConnectByIdClient
                 return (false, null, $"sign-in failed: HTTP {(int)signInResp.StatusCode}");
 
             using var signInDoc = JsonDocument.Parse(signInBody);
-            var sirt = signInDoc.RootElement;
-            var idToken = sirt.TryGetProperty("idToken", out var it)       ? it.GetString() : null;
-            var refreshToken = sirt.TryGetProperty("refreshToken", out var rt) ? rt.GetString() : null;
+            var signInRoot = signInDoc.RootElement;
+            var idToken = signInRoot.TryGetProperty("idToken", out var it)       ? it.GetString() : null;
+            var refreshToken = signInRoot.TryGetProperty("refreshToken", out var rt) ? rt.GetString() : null;
 
             // viewerUid comes from requestConnection, while both tokens come from sign-in. All
             // three must be non-empty before a Result is built, which is why Result's fields are

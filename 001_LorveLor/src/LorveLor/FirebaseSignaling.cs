@@ -528,12 +528,11 @@ internal sealed class FirebaseSignaling : IAsyncDisposable
         }
         if (json is null)
         {
-            var url = FirebaseSecrets.SecureTokenUrl;
             var form = new StringContent(
                 "grant_type=refresh_token&refresh_token=" + _refreshToken,
                 Encoding.UTF8, "application/x-www-form-urlencoded");
 
-            var response = await _http.PostAsync(url, form);
+            var response = await _http.PostAsync(FirebaseSecrets.SecureTokenUrl, form);
             if (!response.IsSuccessStatusCode)
             {
                 var err = await response.Content.ReadAsStringAsync();

@@ -106,8 +106,7 @@ internal static class HostTrust
         {
             if (File.Exists(StorePath))
             {
-                var loaded = JsonSerializer.Deserialize<Dictionary<string, Entry>>(File.ReadAllText(StorePath)) ?? new();
-                _entries = loaded; return loaded;
+                return _entries = JsonSerializer.Deserialize<Dictionary<string, Entry>>(File.ReadAllText(StorePath)) ?? new();
             }
         }
         catch (Exception ex) { FileLog.Info("[HostTrust] load failed: " + ex.Message); }
