@@ -10,12 +10,11 @@ namespace LorveLor;
 /// </summary>
 public sealed class VirtualOffer
 {
-    // The window tests State == 0 as "nothing pulled yet", so NotSent must stay 0.
     public const int NotSent = 0;
     public const int Uploading = 1;
     public const int Sent = 2;
 
-    public VirtualOffer(string key, string stage, List<(string folder, List<string> rels, long total)> batches, int count, long total)
+    public VirtualOffer(string key, string stage, List<(string folder, List<string> paths, long total)> batches, int count, long total)
     {
         Key = key;
         Stage = stage;
@@ -27,7 +26,7 @@ public sealed class VirtualOffer
     /// <summary>What was copied (the joined paths), so the same copy is offered once.</summary>
     public string Key { get; }
     public string Stage { get; }
-    public List<(string folder, List<string> rels, long total)> Batches { get; }
+    public List<(string folder, List<string> paths, long total)> Batches { get; }
     public int Count { get; }
     public long Total { get; }
     /// <summary>NotSent, Uploading or Sent.</summary>
@@ -46,7 +45,7 @@ public sealed class LiveDrag
     /// <summary>True once the host's drag is under way; false when starting it failed.</summary>
     public Task<bool> Begun { get; set; } = Task.FromResult(false);
     /// <summary>The host's answer when its drag ends; null until drag_begin was sent.</summary>
-    public Task<(string Result, string Error, int Credits)>? Result { get; set; }
+    public Task<(string Result, string Error, int Effect)>? Result { get; set; }
 }
 
 /// <summary>A drag of the remote's files out of the window.</summary>

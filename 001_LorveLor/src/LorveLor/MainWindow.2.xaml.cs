@@ -141,14 +141,14 @@ public partial class MainWindow
             var (_, error, effect) = await ld.Result;
             // Only a drag still current and ended with no effect counts as an early failure; a
             // replaced drag or any accepted effect is left alone.
-            if (_liveDrag != ld || effect != 0)
+            if (_liveDrag != ld || effect != DROPEFFECT_NONE)
             {
                 return;
             }
             Log($"[DragDrop] Host drag ended early ({error ?? "no reason"}); restart #{_liveDragRestarts + 1}");
-            // State 0 is taken as an offer nothing has pulled yet, so it can be dropped; one
+            // NotSent is taken as an offer nothing has pulled yet, so it can be dropped; one
             // already being pulled stays registered.
-            if (ld.Stage != null && _offersByStage.TryGetValue(ld.Stage, out var offer) && offer.State == 0)
+            if (ld.Stage != null && _offersByStage.TryGetValue(ld.Stage, out var offer) && offer.State == VirtualOffer.NotSent)
             {
                 _offersByStage.Remove(ld.Stage);
             }
@@ -200,9 +200,9 @@ public partial class MainWindow
             VirtualOffer? offer = ld.Stage != null && _offersByStage.TryGetValue(ld.Stage, out var found) ? found : null;
             // Effect 0 means no target took the files, so an unpulled offer is removed; the
             // message is shown only for a drop, not a cancel.
-            if (effect == 0)
+            if (effect == DROPEFFECT_NONE)
             {
-                if (offer != null && offer.State == 0)
+                if (offer != null && offer.State == VirtualOffer.NotSent)
                 {
                     _offersByStage.Remove(ld.Stage!);
                 }
@@ -214,7 +214,7 @@ public partial class MainWindow
             }
             // The success message only replaces our own "Dropping" status, so a newer status isn't
             // overwritten.
-            if (offer != null && offer.State == 0 && FileClipText.Text.StartsWith("Dropping"))
+            if (offer != null && offer.State == VirtualOffer.NotSent && FileClipText.Text.StartsWith("Dropping"))
             {
                 ShowFileClipStatus("Dropped " + Describe(ld.Count, ld.Total) + " on the remote PC", null, false, null, null, 3000);
             }

@@ -17,36 +17,36 @@ public partial class MainWindow
     // ── virtual file clipboard ────────────────────────────────────────────
 
     private static (string stage, List<GarteNo.VirtualFileClipboard.Item> items, VirtualOffer offer) BuildLocalVirtual(
-        List<(string rel, string folder, long size)> entries)
+        List<(string path, string rel, long size)> entries)
     {
         string stage = NewLocalStageDir();
-        // Grouped by the parent of e.folder without regard to case, so each folder is fetched as a
+        // Grouped by the parent of e.rel without regard to case, so each folder is fetched as a
         // single batch.
-        var groups = entries.GroupBy(e => Path.GetDirectoryName(e.folder) ?? "",
+        var groups = entries.GroupBy(e => Path.GetDirectoryName(e.rel) ?? "",
                                      StringComparer.OrdinalIgnoreCase).ToList();
         // Adds every ancestor of each entry's folder. For "x\y\f.txt" that adds "x\y" and then
         // "x".
         var dirSet = new SortedSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var e in entries)
-            for (var dr = Path.GetDirectoryName(e.folder); !string.IsNullOrEmpty(dr); dr = Path.GetDirectoryName(dr))
+            for (var dr = Path.GetDirectoryName(e.rel); !string.IsNullOrEmpty(dr); dr = Path.GetDirectoryName(dr))
                 dirSet.Add(dr);
 
         // Directory items come before files, shallowest first, so each folder exists before
         // anything inside it.
         var items = dirSet.OrderBy(d => d.Count(c => c == '\\'))
                           .Select(d => new GarteNo.VirtualFileClipboard.Item(d, 0, true))
-                          .Concat(groups.SelectMany(g => g).Select(e => new GarteNo.VirtualFileClipboard.Item(e.folder, e.size, false)))
+                          .Concat(groups.SelectMany(g => g).Select(e => new GarteNo.VirtualFileClipboard.Item(e.rel, e.size, false)))
                           .ToList();
 
         // Each batch becomes one Download call in DownloadRemoteClipAsync, and the folder gets
         // created first.
         var batches = groups.Select(g => (
             folder: g.Key.Length == 0 ? stage : Path.Combine(stage, g.Key),
-            rels: g.Select(e => e.rel).ToList(),
+            paths: g.Select(e => e.path).ToList(),
             total: g.Sum(e => e.size))).ToList();
 
         var offer = new VirtualOffer(
-            key: string.Join("|", entries.Select(e => e.rel)),
+            key: string.Join("|", entries.Select(e => e.path)),
             stage: stage,
             batches: batches,
             count: entries.Count,
@@ -189,12 +189,12 @@ public partial class MainWindow
 
     // Each batch lands in the stage folder plus its relative folder ("" for a
     // copied file).
-    private static List<(string folder, List<string> rels, long total)> ToStageBatches(
-        string stage, List<(string folder, List<string> rels, long total)> batches) =>
-        batches.Select(b => (b.folder.Length == 0 ? stage : Path.Combine(stage, b.folder), b.rels, b.total)).ToList();
+    private static List<(string folder, List<string> paths, long total)> ToStageBatches(
+        string stage, List<(string folder, List<string> paths, long total)> batches) =>
+        batches.Select(b => (b.folder.Length == 0 ? stage : Path.Combine(stage, b.folder), b.paths, b.total)).ToList();
 
     // Runs off the UI pump: walking big trees can take seconds.
-    private static (List<(string folder, List<string> rels, long total)> batches,
+    private static (List<(string folder, List<string> paths, long total)> batches,
                     List<object> items, int count, long total) BuildOffer(string[] tops)
     {
         var files = new List<(string full, string rel, long size)>();
@@ -220,7 +220,7 @@ public partial class MainWindow
                 throw new IOException("over 5,000 files — use the Files tab");
         }
         var batches = files.GroupBy(p => p.rel, StringComparer.OrdinalIgnoreCase)
-                           .Select(g => (folder: g.Key, rels: g.Select(x => x.full).ToList(), total: g.Sum(x => x.size)))
+                           .Select(g => (folder: g.Key, paths: g.Select(x => x.full).ToList(), total: g.Sum(x => x.size)))
                            .ToList();
         // Directories are ordered shallowest first by counting '\\', so a parent folder is listed
         // before its children.
@@ -261,9 +261,9 @@ public partial class MainWindow
                 throw new IOException("the file transfer channel isn't connected");
 
             var transfers = new List<(string id, long total)>();
-            foreach (var (folder, rels, total) in offer.Batches)
+            foreach (var (folder, paths, total) in offer.Batches)
             {
-                var id = _browse.Upload(rels, folder, true, total, true);
+                var id = _browse.Upload(paths, folder, true, total, true);
                 if (id == null) throw new IOException("the file transfer channel isn't connected");
                 transfers.Add((id, total));
             }
@@ -304,7 +304,7 @@ public partial class MainWindow
         return reply.Result;
     }
 
-    private async Task<(string Result, string Error, int Credits)> AwaitClipboardReplyAsync(string id, string json, CancellationToken ct, int timeoutMs = 10000)
+    private async Task<(string Result, string Error, int Effect)> AwaitClipboardReplyAsync(string id, string json, CancellationToken ct, int timeoutMs = 10000)
     {
         // Continuations run asynchronously, so whichever thread completes the reply doesn't go on
         // to run this method's remainder.
@@ -365,7 +365,7 @@ public partial class MainWindow
         {
             // A failed HRESULT or a zero drop effect both mean nothing was pasted, so the transfer
             // for that stage is stopped.
-            if (hr != 0 || effect == 0)
+            if (hr != 0 || effect == DROPEFFECT_NONE)
                 Dispatcher.InvokeAsync(() => CancelOfferTransfer(stage,
                     $"cancelled here (hr=0x{hr:X8})"));
         };
@@ -393,13 +393,13 @@ public partial class MainWindow
                 throw new IOException("the file transfer channel isn't connected");
 
             var transfers = new List<(string id, long total)>();
-            foreach (var (folder, rels, total) in clip.Batches)
+            foreach (var (folder, paths, total) in clip.Batches)
             {
                 // The download target has to exist before the transfer begins.
                 Directory.CreateDirectory(folder);
                 // A null id means the transfer never started. Stop there rather than wait on a
                 // transfer that isn't there.
-                var id = _browse.Download(rels, folder, overwrite: true, total);
+                var id = _browse.Download(paths, folder, overwrite: true, total);
                 if (id == null) throw new IOException("the file transfer channel isn't connected");
                 transfers.Add((id, total));
             }

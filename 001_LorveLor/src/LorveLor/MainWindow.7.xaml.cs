@@ -639,6 +639,4 @@ public partial class MainWindow : System.Windows.Window
         try { dc.send(JsonSerializer.Serialize(new { t = "auth", key })); }
         catch (Exception ex) { Log("[Auth] send key failed: " + ex.Message); }
     }
-
-    private static Color EvsarixColor(byte r, byte g, byte b) => Color.FromRgb(r, g, b);
 }

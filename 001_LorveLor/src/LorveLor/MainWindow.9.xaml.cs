@@ -446,7 +446,7 @@ namespace LorveLor
 
                 if (je.TryGetProperty("truncated", out var trunc) && trunc.ValueKind == JsonValueKind.True)
                     {
-                    ShowFileClipStatus("Over 1,000 files — use the Files tab to copy them", default(double?), false, null, null, 6000);
+                    ShowFileClipStatus("Over 1,000 files — use the Files tab to copy them", null, false, null, null, 6000);
                     return;
                     }
 
@@ -460,7 +460,7 @@ namespace LorveLor
                 // the user is asked to drag again.
                 if (st.LocalReleased || !IsLocalLeftButtonDown())
                     {
-                    ShowFileClipStatus("Released before the files arrived — drag them out again", default(double?), false, null, null, 5000);
+                    ShowFileClipStatus("Released before the files arrived — drag them out again", null, false, null, null, 5000);
                     return;
                     }
 
@@ -497,18 +497,18 @@ namespace LorveLor
                     {
                     // An offer nobody accepted is removed only if it is still in its initial
                     // state, so a transfer already in progress keeps its entry.
-                    if (offer.State == 0)
+                    if (offer.State == VirtualOffer.NotSent)
                         {
                         _localOffersByStage.Remove(stage);
                         }
 
-                    ShowFileClipStatus("Nothing here took the files", default(double?), false, null, null, 3000);
+                    ShowFileClipStatus("Nothing here took the files", null, false, null, null, 3000);
                     }
                 }
             catch (Exception ex)
                 {
                 Log($"[DragOut] Failed: {ex.Message}");
-                ShowFileClipStatus($"Couldn't drag the files out: {ex.Message}", default(double?), false, null, null, 6000);
+                ShowFileClipStatus($"Couldn't drag the files out: {ex.Message}", null, false, null, null, 6000);
                 }
             finally
                 {

@@ -76,7 +76,7 @@ namespace LorveLor
         private static Brush Frozen(byte r, byte g, byte b)
         {
             // Frozen so the statics can be shared with windows on other threads.
-            var brush = new SolidColorBrush(EvsarixColor(r, g, b));
+            var brush = new SolidColorBrush(Color.FromRgb(r, g, b));
             brush.Freeze();
             return brush;
         }
@@ -101,7 +101,7 @@ namespace LorveLor
         private ChatWindow? _chatWindow;
         private ClientWebSocket? _ws;
         private readonly ConcurrentDictionary<string, (double Percent, long Total)> _fileClipProgress = new();
-        private readonly ConcurrentDictionary<string, TaskCompletionSource<(string Result, string Error, int Credits)>> _stageRequests = new();
+        private readonly ConcurrentDictionary<string, TaskCompletionSource<(string Result, string Error, int Effect)>> _stageRequests = new();
         private readonly ConcurrentDictionary<string, TaskCompletionSource<JsonElement>> _dragOutReplies = new();
         private readonly ConcurrentDictionary<string, TaskCompletionSource<bool>> _fileClipTransfers = new();
         private readonly ConcurrentDictionary<string, bool> _fileClipEndedEarly = new();
