@@ -145,8 +145,7 @@ namespace LorveLor
                             // waiting is recorded as render-queue time, so a high avgRenderQueue
                             // points to a slow renderer, not a slow decoder.
                             await renderChannel.Writer.WriteAsync((buffer, w, h), ct);
-                            double queueMs = (Stopwatch.GetTimestamp() - queueStart) * 1000.0 / Stopwatch.Frequency;
-                            hwDecodePerfRenderQueueMs += queueMs;
+                            hwDecodePerfRenderQueueMs += (Stopwatch.GetTimestamp() - queueStart) * 1000.0 / Stopwatch.Frequency;
                         }
 
                         // Statistics are checked only after a successful CPU decode, so a window

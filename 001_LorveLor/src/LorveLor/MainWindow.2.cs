@@ -254,7 +254,7 @@ namespace LorveLor
                 _h264Depacketizer = null;
                 _hevcDepacketizer = null;
             }
-            ((RTPSession)_pc).OnVideoFrameReceived += OnVideoFrameReceived;
+            _pc.OnVideoFrameReceived += OnVideoFrameReceived;
             Log(_useCustomH264Depacketizer
                 ? "Video track added, using OnVideoFrameReceived fallback and will try custom depacketizer after connection"
                 : "Video track added, using OnVideoFrameReceived default path");

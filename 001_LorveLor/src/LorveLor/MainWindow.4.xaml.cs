@@ -382,8 +382,7 @@ public partial class MainWindow
     private void TryNextRemoteRestore()
     {
         if (_remoteRestoreQueue.Count == 0) { _remoteRestoring = false; return; }
-        var p = _remoteRestoreQueue.Dequeue();
-        IssueRemote(p);
+        IssueRemote(_remoteRestoreQueue.Dequeue());
     }
 
     private void LoadRemoteHistoryForPc()
@@ -441,8 +440,7 @@ public partial class MainWindow
         catch { }
     }
 
-    private static string BrowserStatePath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EvsarixReceiver", "browser-state.json");
+    private static string BrowserStatePath => Path.Combine(PrefsDir, "browser-state.json");
 
     private void SaveBrowserState()
     {

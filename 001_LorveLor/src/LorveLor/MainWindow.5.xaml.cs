@@ -510,7 +510,7 @@ namespace LorveLor
             {
                 _localWatchDebounce = new DispatcherTimer
                 {
-                    Interval = TimeSpan.FromMilliseconds(TheatreMaxWaitMs)   // coalesce a multi-file copy into one reload
+                    Interval = TimeSpan.FromMilliseconds(250)   // coalesce a multi-file copy into one reload
                 };
                 _localWatchDebounce.Tick += (_, _) =>
                 {

@@ -51,7 +51,7 @@ namespace LorveLor
         {
             // Null and empty names are dropped. If nothing is left, None is returned and no dialog
             // is shown.
-            var names = conflictNames.Where(n => !string.IsNullOrEmpty(n)).Select(n => n).ToList();
+            var names = conflictNames.Where(n => !string.IsNullOrEmpty(n)).ToList();
             if (names.Count == 0) return ConflictChoice.None;
 
             // At most 12 names are listed, so the dialog stays a usable size. Example: with 15

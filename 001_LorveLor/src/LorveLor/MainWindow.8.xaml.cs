@@ -134,18 +134,18 @@ public partial class MainWindow : Window
         if (_senderIntraRefreshActive) return;
 
         // Accumulate loss events in the current window; reset if the window has expired.
-        long now2 = Environment.TickCount64;
-        if (now2 - Interlocked.Read(ref _intraRefreshWindowStartMs) > 3000)
+        long now = Environment.TickCount64;
+        if (now - Interlocked.Read(ref _intraRefreshWindowStartMs) > 3000)
         {
-            Interlocked.Exchange(ref _intraRefreshWindowStartMs, now2);
+            Interlocked.Exchange(ref _intraRefreshWindowStartMs, now);
             Interlocked.Exchange(ref _intraRefreshLossCount, 0);
         }
         if (Interlocked.Increment(ref _intraRefreshLossCount) < 3) return;
 
         // 3+ loss events in 3 s — request intra-refresh. Throttle to once per 5 s.
         long last = Interlocked.Read(ref _lastIntraRefreshRequestMs);
-        if (now2 - last < 5000) return;
-        Interlocked.Exchange(ref _lastIntraRefreshRequestMs, now2);
+        if (now - last < 5000) return;
+        Interlocked.Exchange(ref _lastIntraRefreshRequestMs, now);
         SendIntraRefreshRequest();
     }
 

@@ -5,7 +5,7 @@ using System.Windows.Threading;
 
 namespace LorveLor
 {
-    // Clipboard sync over the "clipboard" channel (protocol 9). Text travels both ways as
+    // Clipboard sync over the "clipboard" channel. Text travels both ways as
     // {type:"clipboard_text", text}; files go through TryRecordLocalClipboardFiles and the virtual
     // file offers.
     public partial class MainWindow : Window

@@ -13,7 +13,7 @@ using Point = System.Windows.Point;
 
 namespace LorveLor
 {
-    // Viewer → host on the "input" channel (protocol 4). Besides the documented messages this file
+    // Viewer → host on the "input" channel. Besides the documented messages this file
     // sends: [1, x:u16, y:u16, w:u16, h:u16] absolute pointer position in a w x h frame, [2, vk:u16]
     // key down, [3, vk:u16] key up, [6, UTF-8 text] typed text, [7, on] Caps Lock state. Host →
     // viewer: [0xFF,1, x:u16, y:u16, srcW:u16, srcH:u16] cursor position in a srcW x srcH frame;

@@ -421,7 +421,7 @@ namespace LorveLor
 
         // A number from a setting (environment or file): invariant culture, '%' allowed, 0 when
         // unreadable.
-        private static double rz(string? s)
+        private static double ParseSettingNumber(string? s)
         {
             if (string.IsNullOrWhiteSpace(s)) return 0d;
             return double.TryParse(s.Trim().TrimEnd('%'), NumberStyles.Float, CultureInfo.InvariantCulture, out double d)

@@ -525,7 +525,7 @@ public partial class MainWindow
     {
         try
         {
-            double percent = rz(Environment.GetEnvironmentVariable("EVSARIX_SIM_LOSS"));
+            double percent = ParseSettingNumber(Environment.GetEnvironmentVariable("EVSARIX_SIM_LOSS"));
             if (percent > 0d)
                 return percent;
             foreach (string dir in new[]
@@ -537,7 +537,7 @@ public partial class MainWindow
                 string file = Path.Combine(dir ?? "", "evsarix_sim_loss.txt");
                 if (File.Exists(file))
                 {
-                    percent = rz(File.ReadAllText(file));
+                    percent = ParseSettingNumber(File.ReadAllText(file));
                     if (percent > 0d)
                         return percent;
                 }

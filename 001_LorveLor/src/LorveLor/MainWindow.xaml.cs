@@ -605,17 +605,17 @@ namespace LorveLor
         void Window_DragEnter(object sender, DragEventArgs e)
         {
             // A drag that was over the viewer a moment ago is still the same drag.
-            if (Environment.TickCount64 - _lastDragOverTick < TheatreClockStuckMs) { Window_DragOver(sender, e); return; }
+            if (Environment.TickCount64 - _lastDragOverTick < 500) { Window_DragOver(sender, e); return; }
             // Any of these flags still set on a fresh enter means an earlier drag ended without a
             // clean leave; it is noted in the log and cleared below.
-            bool selfDrag = _dragRefusalLogged || _dropHelperInside || (_liveDrag != null && !_localDragOutRunning);
+            bool staleDragState = _dragRefusalLogged || _dropHelperInside || (_liveDrag != null && !_localDragOutRunning);
             _dragRefusalLogged = false;   // new drag, new trail
             if (_dropHelperInside) DragImageLeave();
             if (!_localDragOutRunning && _liveDrag != null) EndLiveDrag(false);
             if (!_localDragOutRunning)
             {
-                int eCount = (e.Data.GetData(DataFormats.FileDrop) as string[])?.Length ?? 0;
-                Log($"[DragDrop] Drag entered the viewer: {eCount} file(s){(selfDrag ? " (cleared state left by an earlier drag)" : "")}");
+                int fileCount = (e.Data.GetData(DataFormats.FileDrop) as string[])?.Length ?? 0;
+                Log($"[DragDrop] Drag entered the viewer: {fileCount} file(s){(staleDragState ? " (cleared state left by an earlier drag)" : "")}");
             }
             Window_DragOver(sender, e);
         }
@@ -627,17 +627,17 @@ namespace LorveLor
                 var refusal = DragRefusalReason(e);
                 if (refusal is not null) { _dragRefusalLogged = true; Log("[DragDrop] Drag refused over the viewer: " + refusal); }
             }
-            bool fromBrowser = CanDropOnRemote(e);
+            bool canDrop = CanDropOnRemote(e);
             // A file drag while access is locked still shows the copy cursor even though it can't
             // be forwarded.
-            bool lockedFileDrag = !fromBrowser && _cbiLocked && VideoHost.Visibility == Visibility.Visible
+            bool lockedFileDrag = !canDrop && _cbiLocked && VideoHost.Visibility == Visibility.Visible
                 && e.Data.GetDataPresent(DataFormats.FileDrop);
-            e.Effects = fromBrowser || lockedFileDrag ? DragDropEffects.Copy : DragDropEffects.None;
+            e.Effects = canDrop || lockedFileDrag ? DragDropEffects.Copy : DragDropEffects.None;
             e.Handled = true;
             _lastDragOverTick = Environment.TickCount64;
             DragImageOver(e);
-            if (!fromBrowser) return;
-            if (_liveDrag == null && e.Data.GetData(DataFormats.FileDrop) is string[] files0 && files0.Length > 0) StartLiveDrag(files0);
+            if (!canDrop) return;
+            if (_liveDrag == null && e.Data.GetData(DataFormats.FileDrop) is string[] files && files.Length > 0) StartLiveDrag(files);
             long now = Environment.TickCount64;
             // Pointer moves are throttled to one per 16 ms, about 60 per second, to avoid flooding
             // the channel during a hover.

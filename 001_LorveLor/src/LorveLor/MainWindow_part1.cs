@@ -175,11 +175,10 @@ public partial class MainWindow : Window
 
         // This template replaces the default chrome and focus visuals; the Border passed as
         // Content is the only visible part.
-        var template = new ControlTemplate(typeof(Button))
+        return new ControlTemplate(typeof(Button))
         {
             VisualTree = presenter
         };
-        return template;
     }
 
     private void OnFirebaseMessage(string type, JsonElement msg)
@@ -357,7 +356,7 @@ public partial class MainWindow : Window
             // The presenter is created first so the decoder can try to bind to its shared D3D11
             // device; the codec string follows _useHevc, and _hwDecoderIsHevc records which codec
             // this instance was built for.
-            _hwDecoder = new HwAcceleratedH264Decoder(_presenter, (Action<string>)Log, _useHevc ? "hevc" : "h264");
+            _hwDecoder = new HwAcceleratedH264Decoder(_presenter, Log, _useHevc ? "hevc" : "h264");
             _hwDecoderIsHevc = _useHevc;
             ResetHwDecodeFallbackState();
             Log($"HW {(_useHevc ? "HEVC" : "H.264")} decoder ready: {_hwDecoder.DecoderName} (hwaccel={_hwDecoder.IsHardwareAccelerated}, sharedD3D11={_hwDecoder.IsSharedD3D11}).");
