@@ -4,8 +4,8 @@ using System.Text.Json;
 
 namespace LorveLor.Tests;
 
-// J11 over the LAN: BrowseClient in REST mode, driven as MainWindow.4 drives it, against a listener
-// that plays the host's /files API over a temporary folder.
+// The file browser over the LAN: BrowseClient in REST mode, driven as MainWindow.FileBrowser drives
+// it, against a listener that plays the host's /files API over a temporary folder.
 public sealed class BrowseTests : IDisposable
 {
     private readonly string _tmp = Directory.CreateTempSubdirectory().FullName;
