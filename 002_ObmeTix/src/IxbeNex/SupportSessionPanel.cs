@@ -111,7 +111,7 @@ internal sealed class SupportSessionPanel : UserControl
         SetPhase(Phase.Idle);
     }
 
-    private float S => DeviceDpi / 96f;
+    private float DpiScale => DeviceDpi / 96f;
     // Mono's WinForms has no Control.DeviceDpi. The screen's DPI is what net48 reports for a window
     // that isn't per-monitor aware, so the layout scales the same on Windows.
     internal static new readonly int DeviceDpi = ScreenDpi();
@@ -119,7 +119,7 @@ internal sealed class SupportSessionPanel : UserControl
     /// <summary>
     /// Scales 96-DPI design pixels: at 144 DPI, Px(16) is 24.
     /// </summary>
-    private int Px(int v) => (int)Math.Round(v * S);
+    private int Px(int v) => (int)Math.Round(v * DpiScale);
 
     // Sized to the text (labels growing downward) so nothing clips or overlaps at any DPI.
     private static int Fit(Label l, int w, int min)

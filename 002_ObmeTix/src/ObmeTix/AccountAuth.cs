@@ -13,7 +13,7 @@ namespace ObmeTix;
 internal sealed class AccountAuth
 {
     private const string ApiKey = "YOUR_FIREBASE_WEB_API_KEY";
-    private static readonly string Idt = AuthBase("identitytoolkit") + "/v1/";
+    private static readonly string IdentityToolkit = AuthBase("identitytoolkit") + "/v1/";
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
     // Durable refresh capability for this machine (DPAPI, scoped to the current Windows user).
     private static readonly string StorePath = Path.Combine(AppPaths.DataDir, "account.dat");
@@ -254,7 +254,7 @@ internal sealed class AccountAuth
         try
         {
             using var resp = await Http.PostAsync(
-                Idt + method + "?key=" + ApiKey,
+                IdentityToolkit + method + "?key=" + ApiKey,
                 new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json"));
             var s = await resp.Content.ReadAsStringAsync();
             // An empty body (some failures return none) is parsed as an empty object so the error

@@ -415,7 +415,7 @@ internal sealed class MainForm : Form
             "• Technicians: ask your admin for an invite link and accept it with this account.";
         Style(_ntConsole, "Open the console", true);
         Style(_ntRetry, "Check again", false);
-        _ntConsole.Click += (_, _) => OpenUrl("https://quicksupport.example/console/");
+        _ntConsole.Click += (_, _) => OpenUrl(SupportSessionPanel.ConsoleUrl);
         _ntRetry.Click += async (_, _) =>
         {
             SetMsg(_ntMsg, "Checking…", false);
